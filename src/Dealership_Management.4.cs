@@ -883,8 +883,10 @@ public partial class Dealership_Management : Script
             // Services Menu
             UIMenuItem servicesItem = new UIMenuItem("Services", "Buy or Manage Security Services.");
             subMenu.AddItem(servicesItem);
-            SetupServicesMenu(servicesMenu, dName);
-            subMenu.BindMenuToItem(servicesMenu, servicesItem);
+            var dealershipServicesMenu = new UIMenu("Services", "Manage Security Services.");
+            _menuPool.Add(dealershipServicesMenu);
+            SetupServicesSubmenu(dealershipServicesMenu, dName);
+            subMenu.BindMenuToItem(dealershipServicesMenu, servicesItem);
 
             // Slots
             SetupSlotMenu(subMenu, dName);
@@ -1178,6 +1180,7 @@ public partial class Dealership_Management : Script
 
                  billsMenu.Visible = true;
             };
+            SetupBillsMenu(billsMenu, setEntranceItem, entranceStatusItem, statusItem, dName);
 
             subMenu.OnItemSelect += (sender, item, index) =>
             {
@@ -1193,7 +1196,7 @@ public partial class Dealership_Management : Script
                     GTA.UI.Notification.PostTicker("~y~Go to the exact physical entrance location and press ~g~Y ~y~to confirm, or ~r~N ~y~to cancel.", true, false);
                     subMenu.Visible = false; // Close menu while they decide
                 }
-                else if (index >= 4) // Service buttons indices
+                else if (index >= 4 && item.Text.Contains(" : ")) // Service buttons ("Name : State")
                 {
                     // Look up the submenu bound to this item
                     UIMenu serviceSubMenu = sender.Children.ContainsKey(item) ? sender.Children[item] : null;
@@ -1421,6 +1424,7 @@ public partial class Dealership_Management : Script
                     };
                 }
             };
+            SetupManageSubmenu(subMenu, setEntranceItem, entranceStatusItem, statusItem, dName);
         }
     }
 

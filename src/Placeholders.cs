@@ -1,0 +1,122 @@
+// TEMPORARY: minimal bodies so the build goes green while the issues are open.
+// Each group is replaced by real code in its own file; delete a group's lines (keep the headers) when done.
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+using GTA;
+using GTA.Math;
+using NativeUI;
+
+public partial class Dealership_Management
+{
+    // --- issue 3: saving and loading (+ issue 8: personal vehicles) ---
+    public static List<string> dealerships = new List<string>();
+    public static int skillLevel_Bargain = 0;
+    public static int Stat_MarketVehiclesBought, Stat_DailyMarketVehiclesBought, Stat_MarketBikesBought, Stat_MarketSportsBought,
+        Stat_SuperCarsBought, Stat_SUVsBought, Stat_BudgetCarsBought, Stat_BeggarDonated, Stat_BlackMarketVehiclesBought;
+    public static bool Stat_EnteredBlackMarketAtNight, Stat_HasBlackPass;
+    public static int Stat_DailyVehiclesSold, Stat_DailyMoneyEarned, Stat_DailyBargains, Stat_TotalMoneyEarned, Stat_ConsecutiveSales,
+        Stat_HighValueSales, Stat_LastSaleHour, Stat_SalesInCurrentHour, Stat_OffRoadSold, Stat_SUVsSold, Stat_BlackMarketProfit,
+        Stat_VehiclesSold, Stat_SalesSinceLastSP, Stat_NextSPTarget;
+    public static bool Stat_DrivenMarketCar;
+    private void EnsureDocsFolder() { }
+    private void LoadStats() { }
+    private void SaveStats() { }
+    public static void TriggerSaveStats() { }
+    private void ResetAllStats() { }
+    private void LoadMoney() { }
+    private void SaveMoney() { }
+    private void LoadDealerships() { }
+    private void SaveDealerships() { }
+    private void LoadEntrances() { }
+    private void SaveEntrances() { }
+    private void LoadSlots() { }
+    private void SaveSlots() { }
+    private void LoadStatus() { }
+    private void SaveStatus() { }
+    private void OnAborted(object sender, EventArgs e) { }
+    public static void RegisterPersonalVehicle(Vehicle v) { }
+    private void LoadPersonalVehicles() { }
+    private void UpdateAndSavePersonalVehicles() { }
+    // --- issue 4: input and settings ---
+    public static bool UseController = false;
+    private bool WantedRealism = false;
+    public static string GetPrompt(string action) { return action; }
+    public static bool IsInputJustPressed(string action) { return false; }
+    public static void SuppressNativeActionFor(string action) { }
+    private void UpdateControllerAutoDetect() { }
+    private void HandleHotkeyInput(Keys key) { isWaitingForKeyInput = false; }
+    private void RefreshSettingsMenu() { }
+    private void LoadSettings() { }
+    private void SaveSettings() { }
+    // --- issue 5: dealerships, slots, customers ---
+    private int GetNextDealershipCost() { return 0; }
+    private string FormatVector3(Vector3 v) { return ""; }
+    private int GetRandomSpawnDelayMs() { return 30000; }
+    private void SetupSlotMenu(UIMenu menu, string dName) { }
+    private void HandleSetEntrance(string dName) { }
+    // --- issue 6: services ---
+    private Dictionary<string, ServiceProfile> lastPaidProfiles = new Dictionary<string, ServiceProfile>();
+    private int parkingSlotCostPerLot = 0;
+    private int eFeeInterest = 0;
+    private void LoadServices() { }
+    private void SaveServices() { }
+    private void ProcessServices() { }
+    private void SpawnThief(string dName) { }
+    private string GetServiceRootName(string key) { return key; }
+    private string ColorizeTypeString(string type) { return type; }
+    private void ApplyPendingPaymentForSelected(UIMenuCheckboxItem item, string dName, int payload) { }
+    private int CalculateQuarterOfCurrentDate() { return 1; }
+    private bool HasAnyService(ServiceProfile p) { return false; }
+    private string GenerateCycleId(string dName, DateTime day) { return ""; }
+    private string FormatBillingBusinessDay(DateTime day) { return ""; }
+    private string FormatCutoffTime(DateTime time, string format) { return ""; }
+    private string GetLedgerFilePath(string dName) { return ""; }
+    // --- issue 7: dealer core ---
+    private void RefreshDealerCoreMenu() { }
+    private void RefreshMissionsMenu() { }
+    private void RefreshRideRevenueMenu() { }
+    private void RefreshGarageGrowthMenu() { }
+    private void RefreshRevenueRiseMenu() { }
+    private void RefreshDefenseMenu() { }
+    private void RefreshMiscMissionsMenu() { }
+    private void RefreshSkillsMenu() { }
+    private void RefreshDealerSkillMenu() { }
+    private void RefreshBargainSkillMenu() { }
+    private void RefreshSnatcherSkillMenu() { }
+    private void ProcessTheftDetection() { }
+    // --- end ---
+}
+
+// --- issue 6: services (classes) ---
+public class ServiceProfile
+{
+    public Dictionary<string, string> Services = new Dictionary<string, string>();
+    public int Vehicles, VehicleCost, VehicleCostLiability, Cleaner, CleanerCount, CleanerCost, Guard, GarageLift, Landscaping,
+        MonitorLot, CustomerLot, BetterCoffee, PendingExtraFees, PermanentCleanerRecords, VisitorCustomers, CurrentCustomerLiability,
+        DaysActive, ThiefThreshold, CustomersSinceLastThief, UnpaidStreak_CCTV, UnpaidStreak_Guard;
+    public bool GuardLot, LandscapingLot, ExtrasLot, IsBookkeepingService, HasCCTV, HasGuard, HasClock, Guard_Active, CCTV_On,
+        CCTV_Notify_Customer, CCTV_Notify_Thief, CCTV_Notify_Guard, Paid_Electricity, Paid_Rent, Paid_CCTV, Paid_Guard, BillsPaid,
+        InterestAssessed;
+    public string ExtrasLotProvider = "None", State = "", Day = "";
+    public uint GuardWeaponHash;
+    public int LastPaidVehicles, LastPaidGarage, LastPaidSecurity, LastPaidExtras, LastPaidLandscaping, LastPaidCleaner, LastPaidParking,
+        TotalGenerated, VehiclesCostDiff, ParkingCostDiff, ServicesCostDiff, BillableSum;
+}
+public class DailyLedger
+{
+    public string CycleId, BusinessDay, FinalCutoffTime, GenerationTimestamp, ServiceState, BillType;
+    public int PermanentCleanerRecords, VisitorCustomers, CurrentCustomerLiability, VehicleCostLiability, ServiceSettlement, FinalTotal;
+    public bool IsPaid, IsCloseOut;
+}
+public class DailyLedgerState
+{
+    public string ServiceEra;
+    public List<DailyLedger> HistoricalLedgerJournal = new List<DailyLedger>();
+}
+public static class JsonLoader
+{
+    public static T Load<T>(string path) where T : class { return null; }
+    public static void Save<T>(string path, T value) { }
+}
+// --- end ---
