@@ -73,18 +73,6 @@ public partial class Dealership_Management
     private string FormatCutoffTime(DateTime time, string format) { return ""; }
     private string GetLedgerFilePath(string dName) { return ""; }
     // --- issue 7: dealer core ---
-    private void RefreshDealerCoreMenu() { }
-    private void RefreshMissionsMenu() { }
-    private void RefreshRideRevenueMenu() { }
-    private void RefreshGarageGrowthMenu() { }
-    private void RefreshRevenueRiseMenu() { }
-    private void RefreshDefenseMenu() { }
-    private void RefreshMiscMissionsMenu() { }
-    private void RefreshSkillsMenu() { }
-    private void RefreshDealerSkillMenu() { }
-    private void RefreshBargainSkillMenu() { }
-    private void RefreshSnatcherSkillMenu() { }
-    private void ProcessTheftDetection() { }
     // --- end ---
 }
 
