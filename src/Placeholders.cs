@@ -94,7 +94,7 @@ public class ServiceProfile
     public Dictionary<string, string> Services = new Dictionary<string, string>();
     public int Vehicles, VehicleCost, VehicleCostLiability, Cleaner, CleanerCount, CleanerCost, Guard, GarageLift, Landscaping,
         MonitorLot, CustomerLot, BetterCoffee, PendingExtraFees, PermanentCleanerRecords, VisitorCustomers, CurrentCustomerLiability,
-        DaysActive, ThiefThreshold, CustomersSinceLastThief, UnpaidStreak_CCTV, UnpaidStreak_Guard;
+        DaysActive, PaymentFailures, ThiefThreshold, CustomersSinceLastThief, UnpaidStreak_CCTV, UnpaidStreak_Guard;
     public bool GuardLot, LandscapingLot, ExtrasLot, IsBookkeepingService, HasCCTV, HasGuard, HasClock, Guard_Active, CCTV_On,
         CCTV_Notify_Customer, CCTV_Notify_Thief, CCTV_Notify_Guard, Paid_Electricity, Paid_Rent, Paid_CCTV, Paid_Guard, BillsPaid,
         InterestAssessed;
