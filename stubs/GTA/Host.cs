@@ -104,7 +104,11 @@ namespace GTA
 
         public static void Abort()
         {
-            foreach (var s in scripts.ToArray()) Run(s, s.RaiseAborted, "Aborted");
+            foreach (var s in scripts.ToArray())
+            {
+                Run(s, s.RaiseAborted, "Aborted");
+                Out.WriteLine("Aborted " + s.GetType().Name);
+            }
         }
 
         public static string ScreenText()
