@@ -139,9 +139,6 @@ public partial class Dealership_Management : Script
     private void RefreshSkillsMenu()
     {
         skillsMenu.Clear();
-        var pointsItem = new UIMenuItem("Skill Points", "Earned from sales and missions.") { Enabled = false };
-        pointsItem.SetRightLabel(skillPoints.ToString());
-        skillsMenu.AddItem(pointsItem);
         var skills = new[] {
             Tuple.Create("Dealer", "Improve your selling prices.", dealerSkillMenu, skillLevel_Dealer),
             Tuple.Create("Bargain", "Unlock and upgrade negotiation skills.", bargainSkillMenu, skillLevel_Bargain),
@@ -154,6 +151,9 @@ public partial class Dealership_Management : Script
             skillsMenu.AddItem(item);
             skillsMenu.BindMenuToItem(s.Item3, item);
         }
+        var pointsItem = new UIMenuItem("Skill Points", "Earned from sales and missions.") { Enabled = false };
+        pointsItem.SetRightLabel(skillPoints.ToString());
+        skillsMenu.AddItem(pointsItem);
     }
 
     private void RefreshDealerSkillMenu() { BuildSkillMenu(dealerSkillMenu, "Dealer", () => skillLevel_Dealer, lvl => skillLevel_Dealer = lvl); }
@@ -168,15 +168,15 @@ public partial class Dealership_Management : Script
     {
         menu.Clear();
         int level = getLevel();
+        var upgradeItem = new UIMenuItem(level > 0 ? "Upgrade" : "Unlock", "Spend skill points on the next level.");
+        upgradeItem.SetRightLabel(level >= 5 ? "MAX" : $"{skillUpgradeCosts[level + 1]} SP");
+        menu.AddItem(upgradeItem);
         var levelItem = new UIMenuItem("Level", "Current level of the " + name + " skill.") { Enabled = false };
         levelItem.SetRightLabel(level > 0 ? $"{level}/5" : "Locked");
         menu.AddItem(levelItem);
         var pointsItem = new UIMenuItem("Skill Points", "Earned from sales and missions.") { Enabled = false };
         pointsItem.SetRightLabel(skillPoints.ToString());
         menu.AddItem(pointsItem);
-        var upgradeItem = new UIMenuItem(level > 0 ? "Upgrade" : "Unlock", "Spend skill points on the next level.");
-        upgradeItem.SetRightLabel(level >= 5 ? "MAX" : $"{skillUpgradeCosts[level + 1]} SP");
-        menu.AddItem(upgradeItem);
         upgradeItem.Activated += (sender, selected) => {
             int current = getLevel();
             if (current >= 5) { Notification.PostTicker(name + " is already at max level.", true, false); return; }
