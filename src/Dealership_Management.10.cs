@@ -61,7 +61,7 @@ public partial class Dealership_Management : Script
     {
         new Mission("misc_midnight", "Midnight Entry: enter the black market at night", () => Stat_EnteredBlackMarketAtNight ? 1 : 0, 1, 1),
         new Mission("misc_blackpass", "Get the Black Pass", () => Stat_HasBlackPass ? 1 : 0, 1, 2),
-        new Mission("misc_beggar", "Donate $1,000 to the beggar", () => Stat_BeggarDonated, 1000, 1),
+        new Mission("misc_beggar", "Donate to the beggar at the car market", () => Stat_BeggarDonated, 300, 1),
         new Mission("misc_drive", "Drive a market car", () => Stat_DrivenMarketCar ? 1 : 0, 1, 1),
         new Mission("misc_bargain", "Win 3 bargains in one day", () => Stat_DailyBargains, 3, 2),
     };

@@ -1,0 +1,115 @@
+using System.IO;
+using System.Windows.Forms;
+using GTA;
+using GTA.Math;
+using Xunit;
+using static Harness;
+
+public class DealerCoreTests
+{
+    // Starts on a save whose stats file holds these key=value lines (skill levels, points...).
+    static void StartWithStats(params string[] lines)
+    {
+        Start();
+        File.WriteAllLines(SaveFile("dealer_stats.txt"), lines);
+        Restart();
+    }
+
+    // F5, then the items at these indexes (Down and Enter for each).
+    static void DealerCore(params int[] path)
+    {
+        Press(Keys.F5);
+        foreach (int i in path)
+        {
+            for (int d = 0; d < i; d++) Press(Keys.Down);
+            Press(Keys.Enter);
+        }
+    }
+
+    static void DonateToBeggar()
+    {
+        Game.Player.Money = 1000;
+        Teleport(-360.5f, -145.5f, 0f);
+        Press(Keys.E);
+    }
+
+    [Fact]
+    public void F5OpensDealerCoreAndEachCategoryShowsItsProgress()
+    {
+        Start();
+        DealerCore();
+        Assert.Contains("Dealer Core", ScreenText);
+        Press(Keys.Enter);
+        foreach (var c in new[] { "Ride Revenue", "Garage Growth", "Revenue Rise", "Defense", "Miscellaneous" })
+            Assert.Contains(c, ScreenText);
+        Press(Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Enter);
+        Assert.Contains("Donate to the beggar at the car market  0/300", ScreenText);
+        CloseMenus();
+
+        DonateToBeggar();
+        DealerCore(0, 0); // the Missions menu keeps its selection
+        Assert.Contains("Donate to the beggar at the car market  ~g~Claim +1 SP", ScreenText);
+    }
+
+    [Fact]
+    public void AFinishedMissionIsClaimedOnceAndAnUnfinishedOneIsRefused()
+    {
+        Start();
+        DonateToBeggar();
+        DealerCore(0, 4);
+        Press(Keys.Enter);
+        Assert.Equal("Mission not complete yet: 0/1.", LastFeed);
+        Press(Keys.Down, Keys.Down, Keys.Enter);
+        Assert.Contains("+1 Skill Point", LastFeed);
+        Press(Keys.Enter);
+        Assert.Equal("Mission already claimed.", LastFeed);
+        Assert.Equal(1, Field<int>(Main, "skillPoints"));
+        Assert.Contains("ClaimedMission=misc_beggar", File.ReadAllText(SaveFile("dealer_stats.txt")));
+    }
+
+    [Fact]
+    public void EachSkillUpgradesWithEnoughPointsAndIsSaved()
+    {
+        StartWithStats("skillPoints=10");
+        DealerCore(1, 0, 0);
+        Assert.Equal("~g~Dealer upgraded to level 2.", LastFeed);
+        Press(Keys.Back, Keys.Down, Keys.Enter, Keys.Enter);
+        Assert.Equal("~g~Bargain upgraded to level 1.", LastFeed);
+        Press(Keys.Back, Keys.Down, Keys.Enter, Keys.Enter);
+        Assert.Equal("~g~Snatcher upgraded to level 2.", LastFeed);
+        Assert.Contains("Skill Points  2", ScreenText);
+
+        Restart();
+        DealerCore(1);
+        Assert.Contains("Dealer  Level 2/5", ScreenText);
+        Assert.Contains("Bargain  Level 1/5", ScreenText);
+        Assert.Contains("Snatcher  Level 2/5", ScreenText);
+    }
+
+    [Fact]
+    public void AnUpgradeIsRefusedWithoutEnoughPointsAndAtLevelFive()
+    {
+        StartWithStats("skillPoints=1", "skillLevel_Dealer=5");
+        DealerCore(1, 0, 0);
+        Assert.Equal("Dealer is already at max level.", LastFeed);
+        Press(Keys.Back, Keys.Down, Keys.Enter, Keys.Enter);
+        Assert.Equal("Not enough Skill Points: Bargain level 1 needs 2, you have 1.", LastFeed);
+        Assert.Equal(0, Dealership_Management.skillLevel_Bargain);
+        Assert.Equal(1, Field<int>(Main, "skillPoints"));
+    }
+
+    [Fact]
+    public void SnatcherLowersTheWantedLevelOfAStolenCarOnce()
+    {
+        StartWithStats("skillLevel_Snatcher=3");
+        Host.GiveVehicle("sultan");
+        Host.RunFrame();
+        Game.Player.Wanted.SetWantedLevel(3, false);
+        Game.Player.Wanted.ApplyWantedLevelChangeNow(false);
+        Host.RunFrames(2);
+        Assert.Equal(1, Game.Player.Wanted.WantedLevel);
+        Game.Player.Wanted.SetWantedLevel(3, false);
+        Host.RunFrames(2);
+        Assert.Equal(3, Game.Player.Wanted.WantedLevel);
+    }
+}
