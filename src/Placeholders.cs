@@ -39,16 +39,6 @@ public partial class Dealership_Management
     private void LoadPersonalVehicles() { }
     private void UpdateAndSavePersonalVehicles() { }
     // --- issue 4: input and settings ---
-    public static bool UseController = false;
-    private bool WantedRealism = false;
-    public static string GetPrompt(string action) { return action; }
-    public static bool IsInputJustPressed(string action) { return false; }
-    public static void SuppressNativeActionFor(string action) { }
-    private void UpdateControllerAutoDetect() { }
-    private void HandleHotkeyInput(Keys key) { isWaitingForKeyInput = false; }
-    private void RefreshSettingsMenu() { }
-    private void LoadSettings() { }
-    private void SaveSettings() { }
     // --- issue 5: dealerships, slots, customers ---
     private int GetNextDealershipCost() { return 0; }
     private string FormatVector3(Vector3 v) { return ""; }
