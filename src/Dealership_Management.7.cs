@@ -67,7 +67,6 @@ public partial class Dealership_Management : Script
         settingsMenu.AddItem(new UIMenuCheckboxItem("Wanted Realism", WantedRealism, "Customers may be undercover cops when you sell cars you did not buy."));
         settingsMenu.AddItem(new UIMenuItem("~h~~p~ORDER YOUR MOD", "Open the website to order your own mod."));
         settingsMenu.AddItem(new UIMenuItem("~h~~p~CONTACT DEVELOPER", "Open the developer's contact page."));
-        settingsMenu.RefreshIndex();
     }
 
     private void HandleHotkeyInput(Keys key)
