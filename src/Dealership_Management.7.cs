@@ -20,13 +20,15 @@ public partial class Dealership_Management : Script
     /// <summary>
     /// Per action: the keyboard key (None means the action is the keyboard's control, E for
     /// Context), the controller control, and the names GetPrompt shows for keyboard and controller.
-    /// Interact's names carry "Press" because callers put them at the start of a sentence.
+    /// Interact's names carry "Press" because callers put them at the start of a sentence. The
+    /// controller's Yes is Y, not the menus' accept button, so the press that picks a menu item
+    /// never also confirms the question it asks.
     /// </summary>
     private static readonly Dictionary<string, Tuple<Keys, GTA.Control, string, string>> inputBindings =
         new Dictionary<string, Tuple<Keys, GTA.Control, string, string>>
     {
         { "Interact", Tuple.Create(Keys.None, GTA.Control.Context, "Press E", "Press D-Pad Right") },
-        { "Yes", Tuple.Create(Keys.Y, GTA.Control.FrontendAccept, "Y", "A") },
+        { "Yes", Tuple.Create(Keys.Y, GTA.Control.FrontendY, "Y", "Y") },
         { "No", Tuple.Create(Keys.N, GTA.Control.FrontendCancel, "N", "B") },
         { "Bargain", Tuple.Create(Keys.B, GTA.Control.FrontendX, "B", "X") },
     };

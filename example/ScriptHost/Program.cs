@@ -27,7 +27,7 @@ static class Program
   help               this text               quit         unload the scripts and exit
 When a script asks for text (the on-screen keyboard), the next line is the typed text.";
 
-    static bool quit;
+    static bool quit, waiting;
 
     static int Main(string[] args)
     {
@@ -35,7 +35,9 @@ When a script asks for text (the on-screen keyboard), the next line is the typed
             : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Dealership_Management.dll");
         Host.LoadScripts(Assembly.LoadFrom(dll));
         Console.WriteLine("Loaded " + Host.Scripts.Count + " scripts from " + Path.GetFileName(dll) + ". Type 'help' for the commands.");
-        Host.Idle = () => { if (!quit) Execute(Console.ReadLine()); };
+        // Called while a script waits (Script.Yield): a pressed key or button is only queued, so the
+        // frame the waiting script lets pass is the one that sees it.
+        Host.Idle = () => { if (!quit) { waiting = true; Execute(Console.ReadLine()); waiting = false; } };
         Host.RunFrame();
         while (!quit) Execute(Console.ReadLine());
         Host.Abort();
@@ -70,10 +72,10 @@ When a script asks for text (the on-screen keyboard), the next line is the typed
                 case "screen": Console.WriteLine(Host.ScreenText()); break;
                 case "near": Console.WriteLine(Host.Nearby(w.Length > 1 ? Num(w[1]) : 30f)); break;
                 case "status": Console.WriteLine(Host.Status()); break;
-                case "pad": Host.PressControl((GTA.Control)Enum.Parse(typeof(GTA.Control), w[1], true)); Host.RunFrames(5); break;
+                case "pad": Host.PressControl((GTA.Control)Enum.Parse(typeof(GTA.Control), w[1], true)); if (!waiting) Host.RunFrames(5); break;
                 default:
                     Host.PressKey(ParseKey(w[0]));
-                    Host.RunFrames(5);
+                    if (!waiting) Host.RunFrames(5);
                     break;
             }
         }

@@ -11,7 +11,7 @@ namespace GTA
     {
         Jump, Context, PhoneUp, PhoneDown, PhoneLeft, PhoneRight, PhoneCancel, FrontendUp, FrontendDown,
         FrontendLeft, FrontendRight, FrontendAccept, FrontendCancel, FrontendPause, VehicleDuck,
-        InteractionMenu, VehicleRadioWheel, FrontendX,
+        InteractionMenu, VehicleRadioWheel, FrontendX, FrontendY,
     }
 
     public enum WindowTitle { FMMC_KEY_TIP10 }
