@@ -58,7 +58,7 @@ public partial class Dealership_Management : Script
 
     private void UpdateControllerAutoDetect()
     {
-        UseController = Host.LastInputWasGamepad;
+        UseController = Game.LastInputMethod == InputMethod.GamePad;
     }
 
     private void RefreshSettingsMenu()

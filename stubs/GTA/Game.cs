@@ -38,6 +38,7 @@ namespace GTA
 
     public static class Game
     {
+        public static InputMethod LastInputMethod => Host.LastInputWasGamepad ? InputMethod.GamePad : InputMethod.MouseAndKeyboard;
         public static Player Player => Host.ThePlayer;
         public static int GameTime => Host.GameTimeMs;
 
@@ -56,6 +57,8 @@ namespace GTA
             return maxLength > 0 && line.Length > maxLength ? line.Substring(0, maxLength) : line;
         }
     }
+
+    public enum InputMethod { MouseAndKeyboard, GamePad }
 
     public struct RaycastResult
     {
