@@ -10,34 +10,6 @@ using NativeUI;
 public partial class Dealership_Management
 {
     // --- issue 3: saving and loading (+ issue 8: personal vehicles) ---
-    public static List<string> dealerships = new List<string>();
-    public static int skillLevel_Bargain = 0;
-    public static int Stat_MarketVehiclesBought, Stat_DailyMarketVehiclesBought, Stat_MarketBikesBought, Stat_MarketSportsBought,
-        Stat_SuperCarsBought, Stat_SUVsBought, Stat_BudgetCarsBought, Stat_BeggarDonated, Stat_BlackMarketVehiclesBought;
-    public static bool Stat_EnteredBlackMarketAtNight, Stat_HasBlackPass;
-    public static int Stat_DailyVehiclesSold, Stat_DailyMoneyEarned, Stat_DailyBargains, Stat_TotalMoneyEarned, Stat_ConsecutiveSales,
-        Stat_HighValueSales, Stat_LastSaleHour, Stat_SalesInCurrentHour, Stat_OffRoadSold, Stat_SUVsSold, Stat_BlackMarketProfit,
-        Stat_VehiclesSold, Stat_SalesSinceLastSP, Stat_NextSPTarget;
-    public static bool Stat_DrivenMarketCar;
-    private void EnsureDocsFolder() { }
-    private void LoadStats() { }
-    private void SaveStats() { }
-    public static void TriggerSaveStats() { }
-    private void ResetAllStats() { }
-    private void LoadMoney() { }
-    private void SaveMoney() { }
-    private void LoadDealerships() { }
-    private void SaveDealerships() { }
-    private void LoadEntrances() { }
-    private void SaveEntrances() { }
-    private void LoadSlots() { }
-    private void SaveSlots() { }
-    private void LoadStatus() { }
-    private void SaveStatus() { }
-    private void OnAborted(object sender, EventArgs e) { }
-    public static void RegisterPersonalVehicle(Vehicle v) { }
-    private void LoadPersonalVehicles() { }
-    private void UpdateAndSavePersonalVehicles() { }
     // --- issue 4: input and settings ---
     public static bool UseController = false;
     private bool WantedRealism = false;
