@@ -115,9 +115,11 @@ namespace GTA
         {
             const string chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
             PlateText = new string(Enumerable.Range(0, 8).Select(i => chars[plateRng.Next(chars.Length)]).ToArray());
+            Mods = new VehicleModCollection { PrimaryColor = (VehicleColor)plateRng.Next(160), SecondaryColor = (VehicleColor)plateRng.Next(160) };
         }
 
         public VehicleLockStatus LockStatus { get; set; } = VehicleLockStatus.Unlocked;
+        public VehicleModCollection Mods { get; }
         internal string PlateText;
 
         internal static string ClampPlate(string s) { s = s ?? ""; return s.Length > 8 ? s.Substring(0, 8) : s; }
@@ -148,6 +150,16 @@ namespace GTA
             if (player != null && player.CurrentVehicle == this) player.CurrentVehicle = null;
             base.Delete();
         }
+    }
+
+    // A paint colour: the game's colour id (0-159); a new vehicle gets random ones, as in the game.
+    public enum VehicleColor { }
+
+    public class VehicleModCollection
+    {
+        internal VehicleModCollection() { }
+        public VehicleColor PrimaryColor { get; set; }
+        public VehicleColor SecondaryColor { get; set; }
     }
 
     public class Ped : Entity

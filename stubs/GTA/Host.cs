@@ -131,7 +131,7 @@ namespace GTA
                 string s = Name(e) + " at " + Format(e.Position) + " (" + d.ToString("0.0", CultureInfo.InvariantCulture) + " m)";
                 if (e is Vehicle v)
                 {
-                    s += " plate " + v.PlateText + (v.LockStatus == VehicleLockStatus.Locked ? " locked" : "");
+                    s += " plate " + v.PlateText + " colours " + (int)v.Mods.PrimaryColor + "/" + (int)v.Mods.SecondaryColor + (v.LockStatus == VehicleLockStatus.Locked ? " locked" : "");
                     if (PlayerPed.CurrentVehicle == v) s += " [player inside]";
                 }
                 if (e is Ped p) s += (p.IsDead ? " [dead]" : "") + " task " + p.Task.Describe();
@@ -163,6 +163,16 @@ namespace GTA
             var m = new Model(model);
             m.Request(0);
             var v = World.CreateVehicle(m, PlayerPed.Position, PlayerPed.Heading);
+            PlayerPed.CurrentVehicle = v;
+            return v;
+        }
+
+        /// <summary>The player gets into the nearest vehicle within 5 m, unless it is locked; null when none.</summary>
+        public static Vehicle EnterVehicle()
+        {
+            var v = Entities.OfType<Vehicle>().Where(x => x.Position.DistanceTo(PlayerPed.Position) <= 5f)
+                .OrderBy(x => x.Position.DistanceTo(PlayerPed.Position)).FirstOrDefault();
+            if (v == null || v.LockStatus == VehicleLockStatus.Locked) return null;
             PlayerPed.CurrentVehicle = v;
             return v;
         }
