@@ -105,19 +105,13 @@ namespace GTA
             Host.Draw("[marker " + type + " at " + Host.Format(pos) + "]");
         }
 
-        // The stand-in's ground is flat at z = 0.
-        public static float GetGroundHeight(Vector3 position) => 0f;
+        // The stand-in has no terrain: the ground under a point is at that point's own height (the
+        // scripts' map points are on the ground), and a ray meets no map.
+        public static float GetGroundHeight(Vector3 position) => position.Z;
 
         public static RaycastResult Raycast(Vector3 source, Vector3 direction, float maxDistance, IntersectFlags flags)
         {
-            var r = new RaycastResult();
-            Vector3 dir = direction.Normalized;
-            if ((flags & IntersectFlags.Map) != 0 && dir.Z != 0)
-            {
-                float t = -source.Z / dir.Z;
-                if (t >= 0 && t <= maxDistance) { r.DidHit = true; r.HitPosition = source + dir * t; }
-            }
-            return r;
+            return new RaycastResult();
         }
     }
 }
