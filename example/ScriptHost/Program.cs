@@ -18,7 +18,7 @@ static class Program
   wait <seconds>     run frames for that many seconds of game time
   goto <x> <y> <z>   put the player there
   car <model>        spawn a vehicle of that model at the player and put the player in it
-  enter              get into the nearest unlocked vehicle (within 5 m)
+  getin              get into the nearest unlocked vehicle (within 5 m)
   leave              leave the current vehicle
   clock <hh:mm>      set the game clock          day <n>      set the day of the month
   money <n>          set the player's money      wanted <n>   set the wanted level
@@ -59,7 +59,7 @@ When a script asks for text (the on-screen keyboard), the next line is the typed
                 case "wait": Host.RunSeconds(Num(w[1])); break;
                 case "goto": Host.Teleport(new Vector3(Num(w[1]), Num(w[2]), Num(w[3]))); Host.RunFrame(); break;
                 case "car": Host.GiveVehicle(w[1]); Host.RunFrame(); break;
-                case "enter": if (Host.EnterVehicle() == null) Console.WriteLine("No unlocked vehicle near."); Host.RunFrame(); break;
+                case "getin": if (Host.EnterVehicle() == null) Console.WriteLine("No unlocked vehicle near."); Host.RunFrame(); break;
                 case "leave": Host.LeaveVehicle(); Host.RunFrame(); break;
                 case "clock":
                     var hm = w[1].Split(':');
