@@ -28,30 +28,68 @@ public class SaveLoadTests
     static string PlateOf(Vehicle v) => GTA.Native.Function.Call<string>(GTA.Native.Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, v);
     static void WaitFor(string feed, int seconds = 120) { for (int i = 0; i < seconds && !Feed.Contains(feed); i++) Seconds(1); }
 
+    /// <summary>Moves down the open menu to the item that starts with this text and selects it.</summary>
+    static void Pick(string item)
+    {
+        for (int i = 0; i < 12 && !ScreenText.Contains("> " + item); i++) Press(Keys.Down);
+        Press(Keys.Enter);
+    }
+
+    static void OpenLot(string item = null)
+    {
+        CloseMenus();
+        Press(Keys.F6);
+        Pick("Manage Dealerships");
+        Pick("Lot");
+        if (item != null) Pick(item);
+    }
+
     [Fact]
-    public void ADealershipItsEntranceSlotListingStatusAndMoneyComeBackAfterARestart()
+    public void ADealershipItsEntranceSlotListingStatusServicesSettingsAndMoneyComeBackAfterARestart()
     {
         Start();
         CreateDealership("Lot");
-        Game.Player.Money = 4321;
+        Game.Player.Money = 150000;
         Teleport(100, 100, 0);
-        MainMenuItem(1); Press(Keys.Enter, Keys.Down, Keys.Down, Keys.Enter, Keys.Y); // Lot > Set Entrance, Y
+        OpenLot();
+        for (int i = 0; i < 12 && !ScreenText.Contains("> Set Entrance"); i++) Press(Keys.Down);
+        Host.PressKey(Keys.Return); // confirmed with Y
+        Host.PressKey(Keys.Y);
+        Seconds(1);
         Teleport(100, 110, 0);
-        // Lot > Parking Slots > Add Slot Here
-        var slotItem = ScreenText.Split('\n').ToList().FindIndex(l => l.Contains("Slot")) ;
+        OpenLot("Parking Slots");
+        Pick("Add Slot Here");
+        OpenLot("Status");
+        OpenLot("Services");
+        Pick("CCTV System");
+        Pick("Buy CCTV System");
         CloseMenus();
-        MainMenuItem(1); Press(Keys.Enter);
-        Assert.Contains("Entrance: SET", ScreenText);
-        Press(Keys.Up, Keys.Enter); // the status item (first) opens the lot
-        Assert.Contains("Opened", Feed);
+        Press(Keys.F6);
+        Pick("Settings");
+        Pick("Wanted Realism");
         CloseMenus();
+        Host.GiveVehicle("adder");
+        Host.RunFrame();
+        string plate = PlateOf(Game.Player.Character.CurrentVehicle);
+        Type("20000");
+        Press(Keys.E);
+        Host.LeaveVehicle();
+        Assert.Contains("Vehicle listed for sale at Slot 1", Feed);
+        Assert.Equal(50000, Game.Player.Money);
 
         Restart();
-        Assert.Equal(4321, Game.Player.Money);
+        Seconds(1);
+        Assert.Equal(50000, Game.Player.Money);
         Assert.Contains(World.GetAllBlips(), b => b.Name == "Dealership: Lot" && b.Position.DistanceTo(new Vector3(100, 100, 0)) < 0.1f);
-        MainMenuItem(1); Press(Keys.Enter);
+        Assert.True(Plated(plate).Position.DistanceTo(new Vector3(100, 110, 0)) < 1f);
+        OpenLot();
         Assert.Contains("Status: Opened", ScreenText);
-        Assert.Contains("Entrance: SET", ScreenText);
+        Pick("Services");
+        Assert.Contains("~g~OWNED", ScreenText);
+        CloseMenus();
+        Press(Keys.F6);
+        Pick("Settings");
+        Assert.Contains("Wanted Realism  [x]", ScreenText);
     }
 
     [Fact]
