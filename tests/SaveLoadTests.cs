@@ -103,12 +103,12 @@ public class SaveLoadTests
         Teleport(806.1f, -2131.5f, 29.4f); // the black market at night
         Host.SetDay(2);
         Seconds(1);
+        Assert.Contains("Stat_DailyMoneyEarned=0", Saved("dealer_stats.txt"));
 
         Restart();
         string stats = Saved("dealer_stats.txt");
         Assert.Contains("Stat_BeggarDonated=300", stats);
         Assert.Contains("Stat_EnteredBlackMarketAtNight=True", stats);
-        Assert.Contains("Stat_DailyMoneyEarned=0", stats);
         Assert.Contains("Stat_TotalMoneyEarned=900", stats);
         Assert.Contains("skillPoints=4", stats);
         Assert.Contains("ClaimedMission=First Sale", stats);
@@ -160,6 +160,7 @@ public class SaveLoadTests
         Press(Keys.E);
         Assert.Contains("No selected vehicle to pay for.", Feed);
         Teleport(-376f, -148f, 38f); // the first car
+        Assert.Contains("to select this vehicle.", LastFeed);
         Press(Keys.E);
         Assert.Contains("Selected vehicle. Go to Dealer for Payment.", Feed);
         Teleport(-364.5f, -151.5f, 38.2f);
