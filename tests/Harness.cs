@@ -28,6 +28,15 @@ public static class Harness
         Load();
     }
 
+    /// <summary>Starts on save files (name, text, name, text…) as a player's earlier game left them.</summary>
+    public static void StartWith(params string[] nameAndText)
+    {
+        Start();
+        Host.Abort();
+        for (int i = 0; i < nameAndText.Length; i += 2) File.WriteAllText(SaveFile(nameAndText[i]), nameAndText[i + 1]);
+        Load();
+    }
+
     /// <summary>Quit and start again: the scripts are unloaded and loaded anew on the same saves.</summary>
     public static void Restart()
     {

@@ -142,7 +142,7 @@ public class InputSettingsTests
         CreateDealership("Lot One");
         Host.SetClock(23, 0);
         Host.RunFrames(5);
-        Teleport(806.1f, -2131.5f, 0f);
+        Teleport(806.1f, -2131.5f, 29.4f);
         Assert.Contains("Press E to Talk with Black Boss.", Feed);
         Teleport(700f, -2000f, 0f);
 
@@ -155,7 +155,7 @@ public class InputSettingsTests
         Pad(Control.VehicleRadioWheel);
         Assert.DoesNotContain(CoreMenuShown, ScreenText);
 
-        Teleport(806.1f, -2131.5f, 0f);
+        Teleport(806.1f, -2131.5f, 29.4f);
         Assert.Equal("Press D-Pad Right to Talk with Black Boss.", LastFeed);
     }
 

@@ -12,17 +12,6 @@ public class SaveLoadTests
 {
     const string Lot = "Lot|Slot 1|790|-2140|29|False|0||\n";
 
-    /// <summary>Starts on save files written as a player's earlier game left them.</summary>
-    static void StartWith(params string[] nameAndText)
-    {
-        Start();
-        Host.Abort();
-        for (int i = 0; i < nameAndText.Length; i += 2) File.WriteAllText(SaveFile(nameAndText[i]), nameAndText[i + 1]);
-        Host.Reset();
-        Host.LoadScripts(typeof(Dealership_Management).Assembly);
-        Host.RunFrame();
-    }
-
     static string Saved(string file) => File.ReadAllText(SaveFile(file));
     static Vehicle Plated(string plate) => World.GetAllVehicles().FirstOrDefault(v => PlateOf(v) == plate);
     static string PlateOf(Vehicle v) => GTA.Native.Function.Call<string>(GTA.Native.Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, v);
