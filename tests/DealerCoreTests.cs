@@ -7,13 +7,7 @@ using static Harness;
 
 public class DealerCoreTests
 {
-    // Starts on a save whose stats file holds these key=value lines (skill levels, points...).
-    static void StartWithStats(params string[] lines)
-    {
-        Start();
-        File.WriteAllLines(SaveFile("dealer_stats.txt"), lines);
-        Restart();
-    }
+    static void StartWithStats(params string[] lines) => StartWith("dealer_stats.txt", string.Join("\n", lines));
 
     // F5, then the items at these indexes (Down and Enter for each).
     static void DealerCore(params int[] path)
@@ -29,7 +23,7 @@ public class DealerCoreTests
     static void DonateToBeggar()
     {
         Game.Player.Money = 1000;
-        Teleport(-360.5f, -145.5f, 0f);
+        Teleport(-360.5f, -141.5f, 38.2f); // the beggar
         Press(Keys.E);
     }
 
