@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using GTA;
 using GTA.Math;
@@ -8,6 +9,25 @@ using static Harness;
 public class DealerCoreTests
 {
     static void StartWithStats(params string[] lines) => StartWith("dealer_stats.txt", string.Join("\n", lines));
+
+    // A dealership open with a sultan listed far above its price, the player standing by the slot.
+    static void StartAtListedCar(string stats)
+    {
+        StartWith("dealerships.txt", "Lot", "dealership_entrances.txt", "Lot|10|0|0", "dealership_status.txt", "Lot|True",
+            "dealership_slots.txt", "Lot|Slot 1|5|0|0|True|1000000|CORE1|sultan", "dealer_stats.txt", stats);
+        Teleport(7, 1, 0);
+    }
+
+    // Waits for a customer, talks to them and returns the offer they make.
+    static int Offer()
+    {
+        for (int s = 0; s < 120 && !Feed.Contains("to make deal with"); s++) Seconds(1);
+        Press(Keys.E);
+        Seconds(5);
+        var m = Regex.Matches(Feed, @"offers \$([\d,]+)\. \[Y\] Sell \| \[N\] Reject([^.]*)\.");
+        Assert.True(m.Count > 0, Feed);
+        return int.Parse(m[m.Count - 1].Groups[1].Value.Replace(",", ""));
+    }
 
     // F5, then the items at these indexes (Down and Enter for each).
     static void DealerCore(params int[] path)
@@ -43,6 +63,47 @@ public class DealerCoreTests
         DonateToBeggar();
         DealerCore(0, 0); // the Missions menu keeps its selection
         Assert.Contains("Donate to the beggar at the car market  ~g~Claim +1 SP", ScreenText);
+    }
+
+    [Fact]
+    public void ASaleMovesRideRevenue()
+    {
+        StartAtListedCar("");
+        Offer();
+        Press(Keys.Y);
+        Assert.Contains("Sold vehicle for", Feed);
+        DealerCore(0, 0);
+        Assert.Contains("Sell your first vehicle  ~g~Claim +1 SP", ScreenText);
+        Assert.Contains("Make 5 sales in a row  1/5", ScreenText);
+    }
+
+    [Fact]
+    public void DealerLevelChangesWhatCustomersOffer()
+    {
+        // The same car listed far above its price: level 1 offers at most its price, level 5 at least.
+        StartAtListedCar("skillLevel_Dealer=1");
+        int low = Offer();
+        StartAtListedCar("skillLevel_Dealer=5");
+        Assert.True(Offer() > low);
+    }
+
+    [Fact]
+    public void BargainAboveZeroMakesBAvailableInASaleAndAtTheBlackMarket()
+    {
+        StartAtListedCar("skillLevel_Bargain=1\nStat_HasBlackPass=True");
+        Offer();
+        Assert.Contains("[N] Reject | [B] Bargain.", LastFeed);
+        Type("1000");
+        Press(Keys.B);
+        Assert.Contains("Sold vehicle for $1,000.", Feed);
+
+        Host.SetClock(21, 0);
+        Teleport(813.1f, -2121f, 29f); // a black market dealer
+        Press(Keys.E);
+        Assert.Contains("[N] Reject [B] Bargain", LastFeed);
+        Type("1000");
+        Press(Keys.B);
+        Assert.Contains("Dealer: Are you joking? No way.", Feed);
     }
 
     [Fact]
