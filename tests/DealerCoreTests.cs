@@ -167,4 +167,15 @@ public class DealerCoreTests
         Host.RunFrames(2);
         Assert.Equal(3, Game.Player.Wanted.WantedLevel);
     }
+
+    [Fact]
+    public void SnatcherLeavesTheWantedLevelAloneInTheirOwnCar()
+    {
+        StartWith("saved_vehicles.txt", "sultan|3|0|0|0|MINE1|0|0", "dealer_stats.txt", "skillLevel_Snatcher=5");
+        Assert.NotNull(Host.EnterVehicle());
+        Host.RunFrame();
+        Game.Player.Wanted.SetWantedLevel(3, false);
+        Host.RunFrames(2);
+        Assert.Equal(3, Game.Player.Wanted.WantedLevel);
+    }
 }
