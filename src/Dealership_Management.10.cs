@@ -203,7 +203,7 @@ public partial class Dealership_Management : Script
         {
             Vehicle v = player.CurrentVehicle;
             string plate = Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, v);
-            bool listed = parkingSlots.Values.Any(l => l.Any(s => s.IsOnSale && !string.IsNullOrEmpty(s.Plate) && s.Plate.Equals(plate, StringComparison.OrdinalIgnoreCase)));
+            bool listed = parkingSlots.Values.Any(l => l != null && l.Any(s => s.IsOnSale && !string.IsNullOrEmpty(s.Plate) && s.Plate.Equals(plate, StringComparison.OrdinalIgnoreCase)));
             bool own = listed || personalVehicles.Any(p => p.Entity == v);
             // A car taken while already wanted is not watched: that wanted level is not the theft's.
             theftState = own || Game.Player.Wanted.WantedLevel > 0 ? 2 : 1;
