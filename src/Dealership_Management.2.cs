@@ -337,6 +337,9 @@ public partial class Dealership_Management : Script
         {
             if (c == null || c.Ped == null || !c.Ped.Exists()) { toRemove.Add(c); continue; }
 
+            // The sting cop stays on scene, aiming, until the sting ends.
+            if (copStingActive && c == copStingCustomer) continue;
+
             if (c.Ped.IsDead)
             {
                 // Penalty odds are 5% for 3 points, 25% for 2 and 70% for 1.
@@ -455,8 +458,10 @@ public partial class Dealership_Management : Script
                          var kv2 = entrancesList[rng.Next(entrancesList.Count)];
                          Vector3 entranceBase = kv2.Value;
 
-                         bool isFemale = rng.NextDouble() < 0.45;
-                         string modelName = isFemale ? femaleModels[rng.Next(femaleModels.Length)] : maleModels[rng.Next(maleModels.Length)];
+                         // Wanted Realism: a customer for a car the player did not buy may be an undercover cop.
+                         bool isCop = WantedRealism && !IsPersonalVehicleListed(slot) && rng.NextDouble() < 0.2;
+                         bool isFemale = !isCop && rng.NextDouble() < 0.45;
+                         string modelName = isCop ? copModels[rng.Next(copModels.Length)] : isFemale ? femaleModels[rng.Next(femaleModels.Length)] : maleModels[rng.Next(maleModels.Length)];
                          string customerName = isFemale ? femaleNames[rng.Next(femaleNames.Length)] : maleNames[rng.Next(maleNames.Length)];
                          string gender = isFemale ? "female" : "male";
 
@@ -495,7 +500,7 @@ public partial class Dealership_Management : Script
                                          PromptShown = false,
                                          InNegotiation = false,
                                          DespawnAtMs = 0,
-                     CustomerType = "Normal"
+                     CustomerType = isCop ? "Cop" : "Normal"
                                  };
                                  customers.Add(info);
 

@@ -738,6 +738,8 @@ public partial class Dealership_Management : Script
         negotiationCustomer = c;
         negotiationSlot = slot;
         negotiationOfferShown = false;
+        // An undercover cop's talk ends in the sting instead of an offer.
+        if (c.CustomerType == "Cop") { copStingActive = true; copStingCustomer = c; copStingSlot = slot; }
 
         negotiationDialogue = new System.Collections.Generic.List<string>();
         negotiationDialogueIndex = 0;

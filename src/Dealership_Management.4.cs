@@ -585,8 +585,8 @@ public partial class Dealership_Management : Script
             catch { }
         }
 
-        // End any active negotiation for this dealership
-        if (negotiationActive && negotiationCustomer != null && negotiationCustomer.DealershipName == dName)
+        // End any active negotiation for this dealership (a sting goes on: it closes the dealership itself)
+        if (negotiationActive && negotiationCustomer != null && negotiationCustomer.DealershipName == dName && !copStingActive)
         {
             GTA.UI.Notification.PostTicker("Negotiation cancelled (Dealership Closed).", true, false);
             ClearNegotiation();

@@ -50,11 +50,6 @@ public partial class Dealership_Management
     private void LoadSettings() { }
     private void SaveSettings() { }
     // --- issue 5: dealerships, slots, customers ---
-    private int GetNextDealershipCost() { return 0; }
-    private string FormatVector3(Vector3 v) { return ""; }
-    private int GetRandomSpawnDelayMs() { return 30000; }
-    private void SetupSlotMenu(UIMenu menu, string dName) { }
-    private void HandleSetEntrance(string dName) { }
     // --- issue 6: services ---
     private Dictionary<string, ServiceProfile> lastPaidProfiles = new Dictionary<string, ServiceProfile>();
     private int parkingSlotCostPerLot = 0;
