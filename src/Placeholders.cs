@@ -40,6 +40,7 @@ public partial class Dealership_Management
     private void UpdateAndSavePersonalVehicles() { }
     // --- issue 4: input and settings ---
     // --- issue 5: dealerships, slots, customers ---
+    private static List<SavedVehicle> personalVehicles = new List<SavedVehicle>(); // until issue 3 lands
     // --- issue 6: services ---
     private Dictionary<string, ServiceProfile> lastPaidProfiles = new Dictionary<string, ServiceProfile>();
     private int parkingSlotCostPerLot = 0;

@@ -27,11 +27,7 @@ namespace GTA
         internal void RaiseAborted() => Aborted?.Invoke(this, EventArgs.Empty);
 
         // Lets one frame pass while the calling script waits (input and time go on).
-        public static void Yield()
-        {
-            if (!Host.HasInput && Host.Idle != null) Host.Idle();
-            Host.WaitFrames(1);
-        }
+        public static void Yield() => Host.WaitFrames(1, true);
 
         public static void Wait(int ms) => Host.WaitFrames(System.Math.Max(1, ms / Host.FrameMs));
     }

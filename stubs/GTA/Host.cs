@@ -212,13 +212,15 @@ namespace GTA
         internal static string Name(Entity e) =>
             e == PlayerPed ? "player" : (e is Vehicle ? "vehicle " : "ped ") + e.Model + " #" + e.Handle;
 
-        // Script.Yield / Script.Wait: frames pass while the calling script waits.
-        internal static void WaitFrames(int n)
+        // Script.Yield / Script.Wait: frames pass while the calling script waits. Yield first lets
+        // the host read its next command (Idle) when no input is queued, the script already waiting.
+        internal static void WaitFrames(int n, bool idle = false)
         {
             var s = current;
             bool added = s != null && waiting.Add(s);
             try
             {
+                if (idle && !HasInput && Idle != null) Idle();
                 for (int i = 0; i < n; i++)
                 {
                     if (++framesWaited > 20000) throw new InvalidOperationException("A script waited more than 20000 frames without input.");
