@@ -1,0 +1,346 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using GTA;
+using GTA.Math;
+using Xunit;
+using static Harness;
+
+public class DealershipTests
+{
+    // Every draw of this one gives the lowest value: no chance left to the spawn of a cop.
+    class LowRandom : Random { protected override double Sample() => 0; }
+
+    // Moves down the visible menu to the item that starts with text and uses it; a key pressed after
+    // it reaches a script that waits in that item (the Y/N confirmations).
+    static void Pick(string text, Keys? then = null)
+    {
+        for (int i = 0; i < 12 && !ScreenText.Contains("> " + text); i++) Press(Keys.Down);
+        Host.PressKey(Keys.Return);
+        if (then != null) Host.PressKey(then.Value);
+        Host.RunFrames(5);
+    }
+
+    static void Manage(string lot) { Press(Keys.F6); Pick("Manage Dealerships"); Pick(lot); }
+
+    static List<ParkingSlot> Slots => Field<Dictionary<string, List<ParkingSlot>>>(Main, "parkingSlots")["Lot"];
+    static List<CustomerInfo> Customers => Field<List<CustomerInfo>>(Main, "customers");
+    static int Price(string pattern) => int.Parse(Regex.Match(Feed, pattern).Groups[1].Value.Replace(",", ""));
+
+    // "Lot": entrance 5 m north of the player's start, one slot at the start, opened.
+    static void Lot()
+    {
+        Start();
+        CreateDealership("Lot");
+        Teleport(0, 5, 0);
+        Manage("Lot"); Pick("Set Entrance", Keys.Y);
+        Teleport(0, 0, 0);
+        Manage("Lot"); Pick("Parking Slots"); Pick("Add Slot Here");
+        CloseMenus();
+        Manage("Lot"); Pick("Status: Closed");
+        CloseMenus();
+    }
+
+    // An adder at the player (at the slot): its suggested price comes in the feed.
+    static Vehicle Car()
+    {
+        var car = Host.GiveVehicle("adder");
+        Host.RunFrame();
+        return car;
+    }
+
+    static void ListAt(int price) { Type(price.ToString()); Press(Keys.E); }
+
+    // The player out of the listed car, a customer come near and the talk run (up to the offer).
+    static void Talk()
+    {
+        Host.LeaveVehicle();
+        for (int i = 0; i < 80 && !Customers.Any(c => !c.HeadingBack && c.Ped.Position.DistanceTo(Game.Player.Character.Position) < 2.5f); i++) Seconds(1);
+        Press(Keys.E);
+        Seconds(6);
+    }
+
+    static int Offer(int price)
+    {
+        Car(); ListAt(price); Talk();
+        return Price(@"offers \$([\d,]+)");
+    }
+
+    [Fact]
+    public void CreateTheFirstFreeThenPayAndRefuseDuplicatesAndEmptyNames()
+    {
+        Start();
+        Game.Player.Money = 700;
+        CreateDealership("Lot");
+        Assert.Equal(0, Game.Player.Money);
+        Assert.Contains("~g~Dealership 'Lot' created!", Feed);
+        MainMenuItem(0);
+        Assert.Contains("> Unlock New Dealership  $5,000", ScreenText);
+        Press(Keys.Enter);
+        Assert.Equal("~r~You don't have enough money. You need $5,000.", LastFeed);
+
+        Game.Player.Money = 6000;
+        Type("LOT"); Press(Keys.Enter);
+        Assert.Equal("~o~Dealership already exists.", LastFeed);
+        Type(""); Press(Keys.Enter);
+        Assert.Equal(6000, Game.Player.Money);
+        Type("Lot Two"); Press(Keys.Enter);
+        Assert.Equal(1000, Game.Player.Money);
+        Assert.Contains("> Unlock New Dealership  $20,000", ScreenText);
+        Assert.Equal(new[] { "Lot", "Lot Two" }, Dealership_Management.dealerships);
+    }
+
+    [Fact]
+    public void DeleteRefusesAnUnknownNameAndAsksBeforeTheLastOne()
+    {
+        Start();
+        CreateDealership("Lot");
+        Type("Other"); MainMenuItem(2);
+        Assert.Equal("~o~No dealership found with that name!", LastFeed);
+        Type("lot"); Pick("Delete Dealership", Keys.N);
+        Assert.Equal("Deletion cancelled.", LastFeed);
+        Assert.Single(Dealership_Management.dealerships);
+        Type("lot"); Pick("Delete Dealership", Keys.Y);
+        Assert.Equal("~r~Dealership 'Lot' deleted!", LastFeed);
+        Assert.Empty(Dealership_Management.dealerships);
+    }
+
+    [Fact]
+    public void StatusOpensOnlyWithAnEntranceByDayAndNotWanted()
+    {
+        Start();
+        CreateDealership("Lot");
+        Manage("Lot"); Pick("Status: Closed");
+        Assert.Equal("Please set an entrance for the dealership first before opening it.", LastFeed);
+        Teleport(3, 4, 0);
+        Pick("Set Entrance", Keys.N);
+        Assert.Equal("Entrance change cancelled.", LastFeed);
+        Manage("Lot"); Pick("Set Entrance", Keys.Y);
+        Assert.Equal("~g~Entrance for 'Lot' set at (3.0, 4.0, 0.0).", LastFeed);
+        Assert.Contains(World.GetAllBlips(), b => b.Name == "Dealership: Lot" && b.Position.DistanceTo(new Vector3(3, 4, 0)) < 0.1f);
+
+        Host.SetClock(22, 30);
+        Manage("Lot"); Pick("Status: Closed");
+        Assert.Equal("It's night time. Go and sleep, you can open it again at 6 AM.", LastFeed);
+        Host.SetClock(6, 0);
+        Game.Player.Wanted.SetWantedLevel(1, false);
+        Pick("Status: Closed");
+        Assert.Equal("Cannot open dealership while Wanted.", LastFeed);
+        Game.Player.Wanted.SetWantedLevel(0, false);
+        Pick("Status: Closed");
+        Assert.Contains("> Status: Opened", ScreenText);
+        Pick("Status: Opened");
+        Assert.Contains("> Status: Closed", ScreenText);
+    }
+
+    [Fact]
+    public void SlotsAreAddedMovedAndDeletedButNotWhileListing()
+    {
+        Lot();
+        Teleport(10, 0, 0);
+        Manage("Lot"); Pick("Parking Slots"); Pick("Add Slot Here");
+        Assert.Contains("[marker VerticalCylinder at (10.0, 0.0, 0.0)]", ScreenText);
+        Teleport(12, 0, 0);
+        Pick("Move Slot 2 Here");
+        Assert.Equal("~g~Slot 2 moved to (12.0, 0.0, 0.0).", LastFeed);
+        Pick("Delete Slot 2");
+        Assert.Equal("~r~Slot 2 deleted.", LastFeed);
+        Assert.DoesNotContain("Slot 2", ScreenText);
+        CloseMenus();
+
+        Teleport(0, 0, 0);
+        Car(); ListAt(30000);
+        Manage("Lot"); Pick("Parking Slots"); Pick("Delete Slot 1");
+        Assert.Equal("Slot 1 is already listing a vehicle and cannot be moved or deleted.", LastFeed);
+        Assert.Single(Slots);
+    }
+
+    [Fact]
+    public void ListingRefusesIllegalCarsAndBadPricesThenParksTheCar()
+    {
+        Lot();
+        Host.GiveVehicle("police"); Host.RunFrame();
+        Press(Keys.E);
+        Assert.Equal("You cannot Sell it, This is Illegal Vehicle.", LastFeed);
+        Teleport(0, 30, 0);
+        Host.LeaveVehicle(); Teleport(0, 0, 0);
+        Car(); ListAt(0);
+        Assert.Equal("Invalid price entered. Operation cancelled.", LastFeed);
+        Type("cheap"); Press(Keys.E);
+        Assert.Equal("Invalid price entered. Operation cancelled.", LastFeed);
+        Type("40000"); Press(Keys.E);
+        Assert.Contains("Vehicle listed for sale at Slot 1 for $40,000.", LastFeed);
+        Assert.True(Slots[0].IsOnSale);
+        Host.LeaveVehicle(); Host.RunFrame();
+        Assert.Contains("[frozen]", Host.Nearby(3f).Split('\n').Single(l => l.Contains("adder")));
+    }
+
+    [Fact]
+    public void ACustomerWalksToTheCarAndYesSellsIt()
+    {
+        Lot();
+        int offer = Offer(30000);
+        Assert.Contains("Press E to make deal with", Feed);
+        Assert.Contains("[Y] Sell | [N] Reject.", LastFeed);
+        Assert.DoesNotContain("Bargain", LastFeed);
+        Press(Keys.Y);
+        Assert.Equal(offer, Game.Player.Money);
+        Assert.Equal(1, Dealership_Management.Stat_VehiclesSold);
+        Assert.False(Slots[0].IsOnSale);
+        Assert.DoesNotContain(World.GetAllVehicles(), v => v.Model.ToString() == "adder");
+    }
+
+    [Fact]
+    public void NoRejectsAndFiftySecondsOfSilenceEndTheTalk()
+    {
+        Lot();
+        Offer(30000);
+        Press(Keys.N);
+        Assert.Contains(" walks away.", Feed);
+        Assert.True(Slots[0].IsOnSale);
+        Assert.False(Field<bool>(Main, "negotiationActive"));
+
+        Talk();
+        Seconds(50);
+        Assert.Matches("(Are you there|wasting my time|all day|Silence isn't)", Feed);
+        Assert.Equal(0, Game.Player.Money);
+    }
+
+    [Fact]
+    public void BargainNeedsTheSkillAndKeepsToItsLimits()
+    {
+        Lot();
+        Dealership_Management.skillLevel_Bargain = 1;
+        Car();
+        int suggested = Price(@"Suggested price: \$([\d,]+)");
+        ListAt(suggested * 2); Talk();
+        Assert.Contains("| [B] Bargain.", LastFeed);
+        int ask = suggested * 104 / 100;
+        Type(ask.ToString()); Press(Keys.B);
+        Assert.Contains($"Hmm... okay, I can do ${ask:N0}.", Feed);
+        Type((suggested * 3).ToString()); Press(Keys.B);
+        Assert.Contains("You want more than the list price? Are you crazy?", Feed);
+        Assert.False(Field<bool>(Main, "negotiationActive"));
+        Dealership_Management.skillLevel_Bargain = 0;
+    }
+
+    [Fact]
+    public void DrivingTheListedCarAwayCancelsItAndADeletedOneComesBack()
+    {
+        Lot();
+        Car(); ListAt(30000);
+        Teleport(0, 20, 0);
+        Assert.Equal("Vehicle moved from Slot 1. Sale cancelled.", LastFeed);
+        Assert.False(Slots[0].IsOnSale);
+
+        Teleport(0, 0, 0);
+        ListAt(30000);
+        var car = Game.Player.Character.CurrentVehicle;
+        Host.LeaveVehicle();
+        car.Delete();
+        Seconds(1);
+        Assert.Contains("Vehicle for Slot 1 was respawned to the slot and locked.", Feed);
+        Assert.Contains(World.GetAllVehicles(), v => v.Model.ToString() == "adder" && v.Position.DistanceTo(Vector3.Zero) < 1f);
+    }
+
+    [Fact]
+    public void DealershipsCloseAtTenAndWhenThePlayerIsWanted()
+    {
+        Lot();
+        Offer(30000);
+        Host.SetClock(22, 0); Host.RunFrame();
+        Assert.Contains("Dealership 'Lot' closed for the night.", Feed);
+        Assert.All(Customers, c => Assert.True(c.HeadingBack));
+        Host.SetClock(12, 0);
+        Manage("Lot"); Pick("Status: Closed");
+        CloseMenus();
+        Game.Player.Wanted.SetWantedLevel(1, false); Host.RunFrame();
+        Assert.Contains("Dealerships closed due to Wanted Level.", Feed);
+    }
+
+    // A cop comes for a car the player did not buy once Wanted Realism is on.
+    static void Sting()
+    {
+        Lot();
+        Press(Keys.F6); Pick("Settings"); Pick("Wanted Realism");
+        CloseMenus();
+        typeof(Dealership_Management).GetField("rng", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Main, new LowRandom());
+        Game.Player.Money = 5000;
+        Car(); ListAt(30000); Talk();
+        Assert.Equal("Cop", Field<CustomerInfo>(Main, "copStingCustomer").CustomerType);
+        Assert.Contains("[Y] Surrender | [N] Attack Back", ScreenText);
+    }
+
+    [Fact]
+    public void SurrenderingToTheStingCostsTheFineAndTheCar()
+    {
+        Sting();
+        Press(Keys.Y);
+        Seconds(5);
+        Assert.Equal(4000, Game.Player.Money);
+        Assert.Contains("Illegal Vehical Selling Fine: -$1000", Feed);
+        Assert.False(Slots[0].IsOnSale);
+        Assert.DoesNotContain(World.GetAllVehicles(), v => v.Model.ToString() == "adder");
+    }
+
+    [Fact]
+    public void ResistingTheStingGivesThreeStars()
+    {
+        Sting();
+        Press(Keys.N);
+        Assert.Equal(3, Game.Player.Wanted.WantedLevel);
+    }
+
+    [Fact]
+    public void PremiumPreviewStaysASecondAndTheLocationsShow()
+    {
+        Start();
+        Assert.Equal(3, World.GetAllBlips().Count(b => b.Name.StartsWith("~h~~y~PREMIUM: ")));
+        Press(Keys.F6); Pick("~h~~b~Premium Features");
+        Press(Keys.Space);
+        Assert.Contains("~y~PREMIUM FEATURES", ScreenText);
+        Seconds(1);
+        Assert.Contains("Press Any Button to Exit", ScreenText);
+        Press(Keys.Space);
+        Assert.Contains("Select an Option", ScreenText);
+        CloseMenus();
+        Teleport(-1260f, -1611f, 4f);
+        Assert.Contains("~r~Upgrade to Premium to access Car Auction", ScreenText);
+    }
+
+    [Fact]
+    public void OffersKeepToTheBandOfTheDealerLevel()
+    {
+        Start();
+        var offer = typeof(Dealership_Management).GetMethod("CalculateCustomerOffer", BindingFlags.Instance | BindingFlags.NonPublic);
+        var level = typeof(Dealership_Management).GetField("skillLevel_Dealer", BindingFlags.Instance | BindingFlags.NonPublic);
+        // Listed at 2.5 times the suggested 100,000: level 1 offers 95-100%, level 3 93-103%, level 5 100-110%.
+        var bands = new Dictionary<int, int[]> { { 1, new[] { 95000, 100000 } }, { 3, new[] { 93000, 103000 } }, { 5, new[] { 100000, 110000 } } };
+        foreach (var b in bands)
+        {
+            level.SetValue(Main, b.Key);
+            for (int i = 0; i < 30; i++)
+                Assert.InRange((int)offer.Invoke(Main, new object[] { 250000, 100000 }), b.Value[0], b.Value[1]);
+        }
+        level.SetValue(Main, 5);
+        Assert.Equal(90000, (int)offer.Invoke(Main, new object[] { 90000, 100000 }));
+    }
+
+    [Fact]
+    public void TheSuggestedPriceFollowsTheClassAndStaysForOneCar()
+    {
+        Start();
+        CreateDealership("Lot");
+        Manage("Lot"); Pick("Parking Slots"); Pick("Add Slot Here");
+        CloseMenus();
+        Host.GiveVehicle("adder"); Host.RunFrame();
+        int first = Price(@"Suggested price: \$([\d,]+)");
+        Assert.InRange(first, 210000, 315000);
+        Assert.Equal(0, first % 100);
+        Teleport(0, 20, 0); Teleport(0, 0, 0);
+        Assert.Equal(2, Host.Feed.Count(l => l.EndsWith("Suggested price: $" + first.ToString("N0") + ".")));
+    }
+}
