@@ -442,6 +442,8 @@ public partial class Dealership_Management : Script
                         // closes every open dealership.
                         Game.Player.Wanted.ApplyWantedLevelChangeNow(false);
                         copStingCustomer.Ped.Task.Combat(Game.Player.Character);
+                        // No longer a customer: not walked back to the car nor offered a deal.
+                        copStingCustomer.HeadingBack = true;
                         
                         // Guards join the fight
                         foreach (var g in activeGuards)

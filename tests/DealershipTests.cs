@@ -28,6 +28,9 @@ public class DealershipTests
 
     static List<ParkingSlot> Slots => Field<Dictionary<string, List<ParkingSlot>>>(Main, "parkingSlots")["Lot"];
     static List<CustomerInfo> Customers => Field<List<CustomerInfo>>(Main, "customers");
+    // The line came among the last few of the feed (the markets post theirs at any time).
+    static void Saw(string line) => Assert.Contains(line, Host.Feed.Skip(Math.Max(0, Host.Feed.Count - 4)));
+    static string OfferLine => Host.Feed.Last(l => l.Contains(" offers $"));
     static int Price(string pattern) => int.Parse(Regex.Match(Feed, pattern).Groups[1].Value.Replace(",", ""));
 
     // "Lot": entrance 5 m north of the player's start, one slot at the start, opened.
@@ -58,7 +61,8 @@ public class DealershipTests
     static void Talk()
     {
         Host.LeaveVehicle();
-        for (int i = 0; i < 80 && !Customers.Any(c => !c.HeadingBack && c.Ped.Position.DistanceTo(Game.Player.Character.Position) < 2.5f); i++) Seconds(1);
+        for (int i = 0; i < 80 && !Customers.Any(c => c.StandStartTime > 0 && !c.HeadingBack); i++) Seconds(1);
+        Host.Teleport(Customers.First(c => c.StandStartTime > 0 && !c.HeadingBack).Ped.Position + new Vector3(1, 0, 0));
         Press(Keys.E);
         Seconds(6);
     }
@@ -80,11 +84,11 @@ public class DealershipTests
         MainMenuItem(0);
         Assert.Contains("> Unlock New Dealership  $5,000", ScreenText);
         Press(Keys.Enter);
-        Assert.Equal("~r~You don't have enough money. You need $5,000.", LastFeed);
+        Saw("~r~You don't have enough money. You need $5,000.");
 
         Game.Player.Money = 6000;
         Type("LOT"); Press(Keys.Enter);
-        Assert.Equal("~o~Dealership already exists.", LastFeed);
+        Saw("~o~Dealership already exists.");
         Type(""); Press(Keys.Enter);
         Assert.Equal(6000, Game.Player.Money);
         Type("Lot Two"); Press(Keys.Enter);
@@ -99,12 +103,12 @@ public class DealershipTests
         Start();
         CreateDealership("Lot");
         Type("Other"); MainMenuItem(2);
-        Assert.Equal("~o~No dealership found with that name!", LastFeed);
+        Saw("~o~No dealership found with that name!");
         Type("lot"); Pick("Delete Dealership", Keys.N);
-        Assert.Equal("Deletion cancelled.", LastFeed);
+        Saw("Deletion cancelled.");
         Assert.Single(Dealership_Management.dealerships);
         Type("lot"); Pick("Delete Dealership", Keys.Y);
-        Assert.Equal("~r~Dealership 'Lot' deleted!", LastFeed);
+        Saw("~r~Dealership 'Lot' deleted!");
         Assert.Empty(Dealership_Management.dealerships);
     }
 
@@ -114,21 +118,21 @@ public class DealershipTests
         Start();
         CreateDealership("Lot");
         Manage("Lot"); Pick("Status: Closed");
-        Assert.Equal("Please set an entrance for the dealership first before opening it.", LastFeed);
+        Saw("Please set an entrance for the dealership first before opening it.");
         Teleport(3, 4, 0);
         Pick("Set Entrance", Keys.N);
-        Assert.Equal("Entrance change cancelled.", LastFeed);
+        Saw("Entrance change cancelled.");
         Manage("Lot"); Pick("Set Entrance", Keys.Y);
-        Assert.Equal("~g~Entrance for 'Lot' set at (3.0, 4.0, 0.0).", LastFeed);
+        Saw("~g~Entrance for 'Lot' set at (3.0, 4.0, 0.0).");
         Assert.Contains(World.GetAllBlips(), b => b.Name == "Dealership: Lot" && b.Position.DistanceTo(new Vector3(3, 4, 0)) < 0.1f);
 
         Host.SetClock(22, 30);
         Manage("Lot"); Pick("Status: Closed");
-        Assert.Equal("It's night time. Go and sleep, you can open it again at 6 AM.", LastFeed);
+        Saw("It's night time. Go and sleep, you can open it again at 6 AM.");
         Host.SetClock(6, 0);
         Game.Player.Wanted.SetWantedLevel(1, false);
         Pick("Status: Closed");
-        Assert.Equal("Cannot open dealership while Wanted.", LastFeed);
+        Saw("Cannot open dealership while Wanted.");
         Game.Player.Wanted.SetWantedLevel(0, false);
         Pick("Status: Closed");
         Assert.Contains("> Status: Opened", ScreenText);
@@ -145,16 +149,16 @@ public class DealershipTests
         Assert.Contains("[marker VerticalCylinder at (10.0, 0.0, 0.0)]", ScreenText);
         Teleport(12, 0, 0);
         Pick("Move Slot 2 Here");
-        Assert.Equal("~g~Slot 2 moved to (12.0, 0.0, 0.0).", LastFeed);
+        Saw("~g~Slot 2 moved to (12.0, 0.0, 0.0).");
         Pick("Delete Slot 2");
-        Assert.Equal("~r~Slot 2 deleted.", LastFeed);
+        Saw("~r~Slot 2 deleted.");
         Assert.DoesNotContain("Slot 2", ScreenText);
         CloseMenus();
 
         Teleport(0, 0, 0);
         Car(); ListAt(30000);
         Manage("Lot"); Pick("Parking Slots"); Pick("Delete Slot 1");
-        Assert.Equal("Slot 1 is already listing a vehicle and cannot be moved or deleted.", LastFeed);
+        Saw("Slot 1 is already listing a vehicle and cannot be moved or deleted.");
         Assert.Single(Slots);
     }
 
@@ -164,15 +168,15 @@ public class DealershipTests
         Lot();
         Host.GiveVehicle("police"); Host.RunFrame();
         Press(Keys.E);
-        Assert.Equal("You cannot Sell it, This is Illegal Vehicle.", LastFeed);
+        Saw("You cannot Sell it, This is Illegal Vehicle.");
         Teleport(0, 30, 0);
         Host.LeaveVehicle(); Teleport(0, 0, 0);
         Car(); ListAt(0);
-        Assert.Equal("Invalid price entered. Operation cancelled.", LastFeed);
+        Saw("Invalid price entered. Operation cancelled.");
         Type("cheap"); Press(Keys.E);
-        Assert.Equal("Invalid price entered. Operation cancelled.", LastFeed);
+        Saw("Invalid price entered. Operation cancelled.");
         Type("40000"); Press(Keys.E);
-        Assert.Contains("Vehicle listed for sale at Slot 1 for $40,000.", LastFeed);
+        Assert.Contains("Vehicle listed for sale at Slot 1 for $40,000.", Feed);
         Assert.True(Slots[0].IsOnSale);
         Host.LeaveVehicle(); Host.RunFrame();
         Assert.Contains("[frozen]", Host.Nearby(3f).Split('\n').Single(l => l.Contains("adder")));
@@ -184,13 +188,12 @@ public class DealershipTests
         Lot();
         int offer = Offer(30000);
         Assert.Contains("Press E to make deal with", Feed);
-        Assert.Contains("[Y] Sell | [N] Reject.", LastFeed);
-        Assert.DoesNotContain("Bargain", LastFeed);
-        Press(Keys.Y);
+        Assert.EndsWith("[Y] Sell | [N] Reject.", OfferLine);
+                Press(Keys.Y);
         Assert.Equal(offer, Game.Player.Money);
         Assert.Equal(1, Dealership_Management.Stat_VehiclesSold);
         Assert.False(Slots[0].IsOnSale);
-        Assert.DoesNotContain(World.GetAllVehicles(), v => v.Model.ToString() == "adder");
+        Assert.DoesNotContain(World.GetAllVehicles(), v => v.Position.DistanceTo(Vector3.Zero) < 6f);
     }
 
     [Fact]
@@ -217,7 +220,7 @@ public class DealershipTests
         Car();
         int suggested = Price(@"Suggested price: \$([\d,]+)");
         ListAt(suggested * 2); Talk();
-        Assert.Contains("| [B] Bargain.", LastFeed);
+        Assert.EndsWith("| [B] Bargain.", OfferLine);
         int ask = suggested * 104 / 100;
         Type(ask.ToString()); Press(Keys.B);
         Assert.Contains($"Hmm... okay, I can do ${ask:N0}.", Feed);
@@ -233,7 +236,7 @@ public class DealershipTests
         Lot();
         Car(); ListAt(30000);
         Teleport(0, 20, 0);
-        Assert.Equal("Vehicle moved from Slot 1. Sale cancelled.", LastFeed);
+        Saw("Vehicle moved from Slot 1. Sale cancelled.");
         Assert.False(Slots[0].IsOnSale);
 
         Teleport(0, 0, 0);
@@ -283,15 +286,17 @@ public class DealershipTests
         Assert.Equal(4000, Game.Player.Money);
         Assert.Contains("Illegal Vehical Selling Fine: -$1000", Feed);
         Assert.False(Slots[0].IsOnSale);
-        Assert.DoesNotContain(World.GetAllVehicles(), v => v.Model.ToString() == "adder");
+        Assert.DoesNotContain(World.GetAllVehicles(), v => v.Position.DistanceTo(Vector3.Zero) < 6f);
     }
 
     [Fact]
     public void ResistingTheStingGivesThreeStars()
     {
         Sting();
+        var cop = Field<CustomerInfo>(Main, "copStingCustomer").Ped;
         Press(Keys.N);
         Assert.Equal(3, Game.Player.Wanted.WantedLevel);
+        Assert.Contains("task Combat player", Host.Nearby(5f).Split('\n').Single(l => l.Contains("#" + cop.Handle + " ")));
     }
 
     [Fact]

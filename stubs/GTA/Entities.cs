@@ -351,7 +351,8 @@ namespace GTA
                     var victim = Target as Ped;
                     if (victim == null || !victim.Exists() || victim.IsDead) return;
                     ped.FaceTowards(victim.Position);
-                    if (ped.Weapons.Current.Hash == WeaponHash.Unarmed || ped.Position.DistanceTo(victim.Position) > 50f) { FightMs = 0; return; }
+                    // A ped that only aims holds its fire (the cop sting waits for the player's answer).
+                    if (Current == Kind.Aim || ped.Weapons.Current.Hash == WeaponHash.Unarmed || ped.Position.DistanceTo(victim.Position) > 50f) { FightMs = 0; return; }
                     FightMs += ms;
                     if (FightMs >= 2000 && !victim.IsInvincible) victim.IsDead = true;
                     break;
