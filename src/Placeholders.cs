@@ -12,7 +12,6 @@ public partial class Dealership_Management
     // --- issue 3: saving and loading (+ issue 8: personal vehicles) ---
     // --- issue 4: input and settings ---
     // --- issue 5: dealerships, slots, customers ---
-    private static List<SavedVehicle> personalVehicles = new List<SavedVehicle>(); // until issue 3 lands
     // --- issue 6: services ---
     private Dictionary<string, ServiceProfile> lastPaidProfiles = new Dictionary<string, ServiceProfile>();
     private int parkingSlotCostPerLot = 0;
