@@ -104,7 +104,6 @@ public partial class Dealership_Management
         {
             slotsMenu.Clear();
             slotsMenu.AddItem(new UIMenuItem("Add Slot Here", "Add a parking slot at your current position."));
-            if (!parkingSlots.ContainsKey(dName)) return;
             foreach (var slot in parkingSlots[dName])
             {
                 var moveItem = new UIMenuItem("Move " + slot.Name + " Here", "Move this slot to your current position.");
@@ -115,8 +114,6 @@ public partial class Dealership_Management
         };
         slotsMenu.OnItemSelect += (s, item, index) =>
         {
-            if (!dealerships.Contains(dName)) return;
-            if (!parkingSlots.ContainsKey(dName)) parkingSlots[dName] = new List<ParkingSlot>();
             var slots = parkingSlots[dName];
             Vector3 pos = Game.Player.Character.Position;
             if (index == 0)
@@ -128,7 +125,6 @@ public partial class Dealership_Management
             }
             else
             {
-                if ((index - 1) / 2 >= slots.Count) return;
                 var slot = slots[(index - 1) / 2];
                 if (slot.IsOnSale)
                 {
