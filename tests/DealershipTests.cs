@@ -95,6 +95,10 @@ public class DealershipTests
         Assert.Equal(1000, Game.Player.Money);
         Assert.Contains("> Unlock New Dealership  $20,000", ScreenText);
         Assert.Equal(new[] { "Lot", "Lot Two" }, Dealership_Management.dealerships);
+        Game.Player.Money = 70000;
+        Type("Lot 3"); Press(Keys.Enter); Type("Lot 4"); Press(Keys.Enter);
+        Assert.Contains("> Unlock New Dealership  $50,000", ScreenText); // past the table its last price
+        Assert.Equal(0, Game.Player.Money);
     }
 
     [Fact]
@@ -180,13 +184,21 @@ public class DealershipTests
         Assert.True(Slots[0].IsOnSale);
         Host.LeaveVehicle(); Host.RunFrame();
         Assert.Contains("[frozen]", Host.Nearby(3f).Split('\n').Single(l => l.Contains("adder")));
+        Host.GiveVehicle("sultan"); Host.RunFrame();
+        Press(Keys.E); // the slot already lists the adder
+        Assert.DoesNotContain("list this sultan", Feed);
+        Assert.Equal(40000, Slots[0].Price);
     }
 
     [Fact]
     public void ACustomerWalksToTheCarAndYesSellsIt()
     {
         Lot();
-        int offer = Offer(30000);
+        Car(); ListAt(30000);
+        for (int i = 0; i < 800 && Customers.Count == 0; i++) Host.RunFrame();
+        Assert.InRange(Customers[0].Ped.Position.DistanceTo(new Vector3(0, 5, 0)), 0f, 1.2f); // came in at the entrance
+        Talk();
+        int offer = Price(@"offers \$([\d,]+)");
         Assert.Contains("Press E to make deal with", Feed);
         Assert.EndsWith("[Y] Sell | [N] Reject.", OfferLine);
                 Press(Keys.Y);
