@@ -11,7 +11,7 @@ using static Harness;
 
 public class DealershipTests
 {
-    // Every draw of this one gives the lowest value: no chance left to the spawn of a cop.
+    // Every draw gives the lowest value: a customer who may be an undercover cop is one.
     class LowRandom : Random { protected override double Sample() => 0; }
 
     // Moves down the visible menu to the item that starts with text and uses it; a key pressed after
@@ -48,12 +48,7 @@ public class DealershipTests
     }
 
     // An adder at the player (at the slot): its suggested price comes in the feed.
-    static Vehicle Car()
-    {
-        var car = Host.GiveVehicle("adder");
-        Host.RunFrame();
-        return car;
-    }
+    static void Car() { Host.GiveVehicle("adder"); Host.RunFrame(); }
 
     static void ListAt(int price) { Type(price.ToString()); Press(Keys.E); }
 
@@ -97,7 +92,7 @@ public class DealershipTests
         Assert.Equal(new[] { "Lot", "Lot Two" }, Dealership_Management.dealerships);
         Game.Player.Money = 70000;
         Type("Lot 3"); Press(Keys.Enter); Type("Lot 4"); Press(Keys.Enter);
-        Assert.Contains("> Unlock New Dealership  $50,000", ScreenText); // past the table its last price
+        Assert.Contains("> Unlock New Dealership  $50,000", ScreenText); // past the end of the table the last price stays
         Assert.Equal(0, Game.Player.Money);
     }
 
@@ -201,7 +196,7 @@ public class DealershipTests
         int offer = Price(@"offers \$([\d,]+)");
         Assert.Contains("Press E to make deal with", Feed);
         Assert.EndsWith("[Y] Sell | [N] Reject.", OfferLine);
-                Press(Keys.Y);
+        Press(Keys.Y);
         Assert.Equal(offer, Game.Player.Money);
         Assert.Equal(1, Dealership_Management.Stat_VehiclesSold);
         Assert.False(Slots[0].IsOnSale);
