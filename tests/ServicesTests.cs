@@ -1,0 +1,201 @@
+using System.IO;
+using System.Linq;
+using Keys = System.Windows.Forms.Keys;
+using GTA;
+using GTA.Math;
+using Xunit;
+using static Harness;
+
+public class ServicesTests
+{
+    static string Selected => Screen.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("> ")) ?? "";
+
+    // Moves down the visible menu to the item with that text and selects it.
+    static void Pick(string text)
+    {
+        for (int i = 0; i < 20 && !Selected.Contains(text); i++) Press(Keys.Down);
+        Assert.Contains(text, Selected);
+        Press(Keys.Enter);
+    }
+
+    static void OpenDealership(string name)
+    {
+        Press(Keys.F6);
+        Pick("Manage Dealerships");
+        Pick(name);
+    }
+
+    static void OpenServices(string name)
+    {
+        OpenDealership(name);
+        Pick("Services");
+    }
+
+    static void StartWithDealership()
+    {
+        Start();
+        CreateDealership("Lot");
+    }
+
+    static ServiceProfile Profile => Field<System.Collections.Generic.Dictionary<string, ServiceProfile>>(Main, "dealershipServices")["Lot"];
+
+    [Fact]
+    public void CctvCostsOneHundredThousandAndItsSwitchesAreSaved()
+    {
+        StartWithDealership();
+        OpenServices("Lot");
+        Pick("CCTV System");
+        Pick("Buy CCTV System");
+        Assert.Equal("Insufficient funds.", LastFeed);
+
+        Game.Player.Money = 100000;
+        Press(Keys.Enter);
+        Assert.Contains("CCTV System Purchased.", Feed);
+        Assert.Equal(0, Game.Player.Money);
+        Pick("CCTV System");
+        Pick("Customer Notifications");
+        Assert.Contains("Customer Notifications  [ ]", Screen);
+
+        Restart();
+        OpenServices("Lot");
+        Assert.Contains("CCTV System  ~g~OWNED", Screen);
+        Pick("CCTV System");
+        Assert.Contains("Camera Status  [x]", Screen);
+        Assert.Contains("Customer Notifications  [ ]", Screen);
+    }
+
+    [Fact]
+    public void ClockIsBoughtDrawnToggledMovedResizedAndColoured()
+    {
+        StartWithDealership();
+        OpenServices("Lot");
+        Pick("Clock Service");
+        Game.Player.Money = 5000;
+        Pick("Buy Clock Service");
+        Assert.Contains("Clock Service Purchased.", Feed);
+        Assert.Contains(" PM", Screen);
+
+        Pick("Clock Service");
+        Pick("24 Hour Format");
+        Host.RunFrame();
+        Assert.Contains("12:0", Screen);
+        Assert.DoesNotContain(" PM", Screen);
+
+        var before = Field<System.Drawing.Point>(Main, "clockPos");
+        Pick("Customize Location");
+        Assert.Contains("Use ARROW KEYS to move", Screen);
+        Press(Keys.Up, Keys.Left);
+        Press(Keys.Escape);
+        Assert.Equal(new System.Drawing.Point(before.X - 2, before.Y - 2), Field<System.Drawing.Point>(Main, "clockPos"));
+        Pick("Customize Size");
+        Press(Keys.Right, Keys.Escape);
+        Assert.Equal(0.61f, Field<float>(Main, "clockScale"), 3);
+        Pick("Customize Colour");
+        Pick("Red");
+        Press(Keys.Back);
+        Pick("Status");
+        Host.RunFrame();
+        Assert.DoesNotContain("12:0", Screen);
+
+        Restart();
+        Assert.True(Profile.HasClock);
+        Assert.False(Field<bool>(Main, "clockEnabled"));
+        Assert.True(Field<bool>(Main, "clock24h"));
+        Assert.Equal(System.Drawing.Color.Red, Field<System.Drawing.Color>(Main, "clockColor"));
+        Assert.Equal(0.61f, Field<float>(Main, "clockScale"), 3);
+    }
+
+    static Ped GuardPed => World.GetAllPeds().FirstOrDefault(p => p.Model.ToString() == "s_m_m_bouncer_01");
+
+    [Fact]
+    public void GuardIsHiredPlacedWithYToggledAndGivenAWeapon()
+    {
+        StartWithDealership();
+        OpenServices("Lot");
+        Pick("Security Guard");
+        Game.Player.Money = 499999;
+        Pick("Hire Security Guard");
+        Assert.Equal("Insufficient funds.", LastFeed);
+        Game.Player.Money = 500000;
+        Press(Keys.Enter);
+        Assert.Equal("Press Y to set Guard Location.", LastFeed);
+
+        Teleport(10, 20, 0);
+        Press(Keys.Y);
+        Assert.Contains("Guard Location Set.", Feed);
+        Assert.Equal(new Vector3(10, 20, 0), GuardPed.Position);
+
+        OpenServices("Lot");
+        Pick("Security Guard");
+        Pick("Status: Active");
+        Assert.Equal("Guard will leave shortly.", LastFeed);
+        Seconds(11);
+        Assert.Null(GuardPed);
+        Pick("Status: Inactive");
+        Assert.Equal("Guard is coming shortly.", LastFeed);
+        Seconds(6);
+        Assert.Equal(new Vector3(10, 20, 0), GuardPed.Position);
+
+        Pick("Give your Weapon");
+        Assert.Equal("You are unarmed.", LastFeed);
+        Game.Player.Character.Weapons.Give(WeaponHash.RPG, 1, true, true);
+        Press(Keys.Enter);
+        Assert.Equal("Cannot give Heavy or Throwable weapons to guard.", LastFeed);
+        Game.Player.Character.Weapons.Give(WeaponHash.Pistol, 50, true, true);
+        Press(Keys.Enter);
+        Assert.Equal("Weapon given to guard. (Pistol)", LastFeed);
+        Assert.Equal(WeaponHash.Pistol, GuardPed.Weapons.Current.Hash);
+        Assert.Equal(WeaponHash.Unarmed, Game.Player.Character.Weapons.Current.Hash);
+    }
+
+    [Fact]
+    public void BillsArePaidOnceADayAndDueAgainTheNextDay()
+    {
+        StartWithDealership();
+        OpenDealership("Lot");
+        Pick("Bills and Rents");
+        Pick("Electricity Bill");
+        Assert.Equal("Insufficient funds.", LastFeed);
+
+        Game.Player.Money = 2500;
+        Press(Keys.Enter);
+        Assert.Equal("Electricity Bill Paid.", LastFeed);
+        Assert.Contains("Electricity Bill  PAID  (disabled)", Screen);
+        Pick("Dealership Rent");
+        Assert.Equal("Rent Paid.", LastFeed);
+        Assert.Equal(0, Game.Player.Money);
+
+        Host.SetDay(2);
+        Host.RunFrame();
+        OpenDealership("Lot");
+        Pick("Bills and Rents");
+        Assert.Contains("Electricity Bill  $500", Screen);
+        Assert.Contains("Dealership Rent  $2000", Screen);
+    }
+
+    [Fact]
+    public void ANewDayCountsTheDayAndTheUnpaidCctvBill()
+    {
+        StartWithDealership();
+        Game.Player.Money = 100000;
+        OpenServices("Lot");
+        Pick("CCTV System");
+        Pick("Buy CCTV System");
+
+        Host.SetDay(2);
+        Host.RunFrame();
+        Host.SetDay(3);
+        Host.RunFrame();
+        Assert.Equal(2, Profile.UnpaidStreak_CCTV);
+        Restart();
+        Assert.Equal(2, Profile.UnpaidStreak_CCTV);
+        OpenDealership("Lot");
+        Assert.Contains("Day: 2", Screen);
+
+        Game.Player.Money = 500;
+        Pick("Bills and Rents");
+        Pick("CCTV Maintenance");
+        Assert.Equal("CCTV Bill Paid.", LastFeed);
+        Assert.Equal(0, Profile.UnpaidStreak_CCTV);
+    }
+}
