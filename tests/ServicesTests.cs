@@ -1,6 +1,6 @@
 using System.IO;
 using System.Linq;
-using Keys = System.Windows.Forms.Keys;
+using System.Windows.Forms;
 using GTA;
 using GTA.Math;
 using Xunit;
@@ -8,7 +8,7 @@ using static Harness;
 
 public class ServicesTests
 {
-    static string Selected => Screen.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("> ")) ?? "";
+    static string Selected => ScreenText.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("> ")) ?? "";
 
     // Moves down the visible menu to the item with that text and selects it.
     static void Pick(string text)
@@ -54,14 +54,14 @@ public class ServicesTests
         Assert.Equal(0, Game.Player.Money);
         Pick("CCTV System");
         Pick("Customer Notifications");
-        Assert.Contains("Customer Notifications  [ ]", Screen);
+        Assert.Contains("Customer Notifications  [ ]", ScreenText);
 
         Restart();
         OpenServices("Lot");
-        Assert.Contains("CCTV System  ~g~OWNED", Screen);
+        Assert.Contains("CCTV System  ~g~OWNED", ScreenText);
         Pick("CCTV System");
-        Assert.Contains("Camera Status  [x]", Screen);
-        Assert.Contains("Customer Notifications  [ ]", Screen);
+        Assert.Contains("Camera Status  [x]", ScreenText);
+        Assert.Contains("Customer Notifications  [ ]", ScreenText);
     }
 
     [Fact]
@@ -73,17 +73,17 @@ public class ServicesTests
         Game.Player.Money = 5000;
         Pick("Buy Clock Service");
         Assert.Contains("Clock Service Purchased.", Feed);
-        Assert.Contains(" PM", Screen);
+        Assert.Contains(" PM", ScreenText);
 
         Pick("Clock Service");
         Pick("24 Hour Format");
         Host.RunFrame();
-        Assert.Contains("12:0", Screen);
-        Assert.DoesNotContain(" PM", Screen);
+        Assert.Contains("12:0", ScreenText);
+        Assert.DoesNotContain(" PM", ScreenText);
 
         var before = Field<System.Drawing.Point>(Main, "clockPos");
         Pick("Customize Location");
-        Assert.Contains("Use ARROW KEYS to move", Screen);
+        Assert.Contains("Use ARROW KEYS to move", ScreenText);
         Press(Keys.Up, Keys.Left);
         Press(Keys.Escape);
         Assert.Equal(new System.Drawing.Point(before.X - 2, before.Y - 2), Field<System.Drawing.Point>(Main, "clockPos"));
@@ -95,7 +95,7 @@ public class ServicesTests
         Press(Keys.Back);
         Pick("Status");
         Host.RunFrame();
-        Assert.DoesNotContain("12:0", Screen);
+        Assert.DoesNotContain("12:0", ScreenText);
 
         Restart();
         Assert.True(Profile.HasClock);
@@ -160,7 +160,7 @@ public class ServicesTests
         Game.Player.Money = 2500;
         Press(Keys.Enter);
         Assert.Equal("Electricity Bill Paid.", LastFeed);
-        Assert.Contains("Electricity Bill  PAID  (disabled)", Screen);
+        Assert.Contains("Electricity Bill  PAID  (disabled)", ScreenText);
         Pick("Dealership Rent");
         Assert.Equal("Rent Paid.", LastFeed);
         Assert.Equal(0, Game.Player.Money);
@@ -169,8 +169,8 @@ public class ServicesTests
         Host.RunFrame();
         OpenDealership("Lot");
         Pick("Bills and Rents");
-        Assert.Contains("Electricity Bill  $500", Screen);
-        Assert.Contains("Dealership Rent  $2000", Screen);
+        Assert.Contains("Electricity Bill  $500", ScreenText);
+        Assert.Contains("Dealership Rent  $2000", ScreenText);
     }
 
     [Fact]
@@ -190,7 +190,7 @@ public class ServicesTests
         Restart();
         Assert.Equal(2, Profile.UnpaidStreak_CCTV);
         OpenDealership("Lot");
-        Assert.Contains("Day: 2", Screen);
+        Assert.Contains("Day: 2", ScreenText);
 
         Game.Player.Money = 500;
         Pick("Bills and Rents");
