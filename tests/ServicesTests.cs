@@ -1,8 +1,9 @@
-using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using GTA;
 using GTA.Math;
+using GTA.Native;
 using Xunit;
 using static Harness;
 
@@ -37,7 +38,38 @@ public class ServicesTests
         CreateDealership("Lot");
     }
 
-    static ServiceProfile Profile => Field<System.Collections.Generic.Dictionary<string, ServiceProfile>>(Main, "dealershipServices")["Lot"];
+    static ServiceProfile Profile => Field<Dictionary<string, ServiceProfile>>(Main, "dealershipServices")["Lot"];
+
+    static void WaitFor(string text)
+    {
+        for (int i = 0; i < 120 && !Feed.Contains(text); i++) Seconds(1);
+        Assert.Contains(text, Feed);
+    }
+
+    static void BuyCctv()
+    {
+        Game.Player.Money = 100000;
+        OpenServices("Lot");
+        Pick("CCTV System");
+        Pick("Buy CCTV System");
+        CloseMenus();
+    }
+
+    // An open dealership with its entrance at the player and a car listed 20 m away; the next
+    // customer brings a thief.
+    static ParkingSlot ListCarAndCallAThief()
+    {
+        var model = new Model("adder");
+        model.Request(0);
+        var car = World.CreateVehicle(model, new Vector3(20, 0, 0), 0f);
+        Function.Call(Hash.SET_VEHICLE_NUMBER_PLATE_TEXT, car, "LOT00001");
+        var slot = new ParkingSlot { Name = "Slot 1", Position = car.Position, IsOnSale = true, Price = 50000, Plate = "LOT00001", ModelName = "adder" };
+        Field<Dictionary<string, Vector3>>(Main, "dealershipEntrances")["Lot"] = Vector3.Zero;
+        Field<Dictionary<string, List<ParkingSlot>>>(Main, "parkingSlots")["Lot"] = new List<ParkingSlot> { slot };
+        Field<Dictionary<string, bool>>(Main, "dealershipOpenStatus")["Lot"] = true;
+        Profile.ThiefThreshold = 1;
+        return slot;
+    }
 
     [Fact]
     public void CctvCostsOneHundredThousandAndItsSwitchesAreSaved()
@@ -197,5 +229,44 @@ public class ServicesTests
         Pick("CCTV Maintenance");
         Assert.Equal("CCTV Bill Paid.", LastFeed);
         Assert.Equal(0, Profile.UnpaidStreak_CCTV);
+    }
+
+    [Fact]
+    public void WithoutAGuardTheThiefStealsTheListedCar()
+    {
+        StartWithDealership();
+        BuyCctv();
+        var slot = ListCarAndCallAThief();
+
+        WaitFor("CCTV: A thief has entered Lot!");
+        Assert.Contains("CCTV: Customer has Arrived in Lot", Feed);
+        Assert.InRange(Profile.ThiefThreshold, 10, 20);
+        Assert.Equal(0, Profile.CustomersSinceLastThief);
+        WaitFor("CCTV: A thief stole a vehicle from Lot!");
+        Assert.False(slot.IsOnSale);
+        Assert.DoesNotContain(World.GetAllVehicles(), v => Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, v) == "LOT00001");
+        Assert.Equal(0, Game.Player.Money);
+        Assert.Equal(0, Dealership_Management.Stat_ThievesStopped);
+    }
+
+    [Fact]
+    public void AGuardStopsTheThief()
+    {
+        StartWithDealership();
+        BuyCctv();
+        Game.Player.Money = 500000;
+        OpenServices("Lot");
+        Pick("Security Guard");
+        Pick("Hire Security Guard");
+        Teleport(10, 0, 0);
+        Press(Keys.Y);
+        var slot = ListCarAndCallAThief();
+
+        WaitFor("CCTV: Guard stopped a thief in Lot");
+        Assert.Equal(1, Dealership_Management.Stat_ThievesStopped);
+        Assert.True(slot.IsOnSale);
+        Seconds(6);
+        Assert.DoesNotContain(World.GetAllPeds(), p => p.IsDead);
+        Assert.Equal(new Vector3(10, 0, 0), GuardPed.Position);
     }
 }
