@@ -117,7 +117,7 @@ public partial class Dealership_Management : Script
             File.WriteAllLines(servicesFile, dealershipServices.Select(kv =>
             {
                 var p = kv.Value;
-                return FormattableString.Invariant($"{kv.Key.Replace("|", "-")}|{p.HasCCTV}|{p.CCTV_On}|{p.CCTV_Notify_Customer}|{p.CCTV_Notify_Thief}|{p.CCTV_Notify_Guard}|{p.HasClock}|")
+                return FormattableString.Invariant($"{kv.Key}|{p.HasCCTV}|{p.CCTV_On}|{p.CCTV_Notify_Customer}|{p.CCTV_Notify_Thief}|{p.CCTV_Notify_Guard}|{p.HasClock}|")
                     + FormattableString.Invariant($"{p.HasGuard}|{p.Guard_Active}|{p.GuardWeaponHash}|{p.GuardPlaced}|{p.GuardPos.X:R}|{p.GuardPos.Y:R}|{p.GuardPos.Z:R}|{p.GuardHeading:R}|")
                     + FormattableString.Invariant($"{p.Paid_Electricity}|{p.Paid_Rent}|{p.Paid_CCTV}|{p.Paid_Guard}|{p.BillsPaid}|{p.UnpaidStreak_CCTV}|{p.UnpaidStreak_Guard}|")
                     + FormattableString.Invariant($"{p.PaymentFailures}|{p.DaysActive}|{p.ThiefThreshold}|{p.CustomersSinceLastThief}");
