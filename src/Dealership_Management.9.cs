@@ -274,27 +274,10 @@ public partial class Dealership_Management : Script
 
     private void SpawnGuard(string dName, ServiceProfile prof)
     {
-        Model model = new Model(guardModel);
-        try
-        {
-            if (!model.IsLoaded)
-            {
-                model.Request(500);
-                int waitStart = Game.GameTime;
-                while (!model.IsLoaded && Game.GameTime < waitStart + 1500) Script.Yield();
-            }
-            Ped ped = World.CreatePed(model, prof.GuardPos, prof.GuardHeading);
-            if (ped == null || !ped.Exists()) return;
-            ped.IsPersistent = true;
-            ped.BlockPermanentEvents = true;
-            ped.Weapons.Give((WeaponHash)prof.GuardWeaponHash, 999, true, true);
-            activeGuards.Add(new Guard { Ped = ped, DealershipName = dName });
-        }
-        catch { }
-        finally
-        {
-            try { model.MarkAsNoLongerNeeded(); } catch { }
-        }
+        Ped ped = CreateServicePed(guardModel, prof.GuardPos, prof.GuardHeading);
+        if (ped == null) return;
+        ped.Weapons.Give((WeaponHash)prof.GuardWeaponHash, 999, true, true);
+        activeGuards.Add(new Guard { Ped = ped, DealershipName = dName });
     }
 
     /// <summary>
@@ -307,7 +290,21 @@ public partial class Dealership_Management : Script
         if (listed.Count == 0) return;
         var slot = listed[rng.Next(listed.Count)];
 
-        Model model = new Model(thiefModels[rng.Next(thiefModels.Length)]);
+        Ped ped = CreateServicePed(thiefModels[rng.Next(thiefModels.Length)], dealershipEntrances[dName], 0f);
+        if (ped == null) return;
+        try { ped.Task.FollowPointRoute(1.0f, slot.Position); } catch { }
+        activeThieves.Add(new Thief { Ped = ped, DealershipName = dName, TargetSlot = slot });
+
+        var prof = dealershipServices[dName];
+        if (prof.HasCCTV && prof.CCTV_On && prof.CCTV_Notify_Thief)
+            Notification.PostTicker("CCTV: A thief has entered " + dName + "!", true, false);
+    }
+
+    // A persistent ped that keeps to its scripted tasks, or null when the model did not load in
+    // 1.5 seconds (the wait lets frames pass, as for customers).
+    private Ped CreateServicePed(string modelName, Vector3 pos, float heading)
+    {
+        Model model = new Model(modelName);
         try
         {
             if (!model.IsLoaded)
@@ -316,18 +313,13 @@ public partial class Dealership_Management : Script
                 int waitStart = Game.GameTime;
                 while (!model.IsLoaded && Game.GameTime < waitStart + 1500) Script.Yield();
             }
-            Ped ped = World.CreatePed(model, dealershipEntrances[dName]);
-            if (ped == null || !ped.Exists()) return;
+            Ped ped = World.CreatePed(model, pos, heading);
+            if (ped == null || !ped.Exists()) return null;
             ped.IsPersistent = true;
             ped.BlockPermanentEvents = true;
-            ped.Task.FollowPointRoute(1.0f, slot.Position);
-            activeThieves.Add(new Thief { Ped = ped, DealershipName = dName, TargetSlot = slot });
-
-            var prof = dealershipServices[dName];
-            if (prof.HasCCTV && prof.CCTV_On && prof.CCTV_Notify_Thief)
-                Notification.PostTicker("CCTV: A thief has entered " + dName + "!", true, false);
+            return ped;
         }
-        catch { }
+        catch { return null; }
         finally
         {
             try { model.MarkAsNoLongerNeeded(); } catch { }
