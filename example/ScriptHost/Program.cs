@@ -21,6 +21,7 @@ static class Program
   leave              leave the current vehicle
   clock <hh:mm>      set the game clock          day <n>      set the day of the month
   money <n>          set the player's money      wanted <n>   set the wanted level
+  weapon <name>      give the player a weapon and hold it (e.g. Pistol, RPG)
   screen             print what is on screen (menus and drawn text)
   near [radius]      print the entities and blips near the player (default 30 m)
   status             print the player's position, money, wanted level, vehicle and the clock
@@ -72,6 +73,7 @@ When a script asks for text (the on-screen keyboard), the next line is the typed
                 case "screen": Console.WriteLine(Host.ScreenText()); break;
                 case "near": Console.WriteLine(Host.Nearby(w.Length > 1 ? Num(w[1]) : 30f)); break;
                 case "status": Console.WriteLine(Host.Status()); break;
+                case "weapon": Game.Player.Character.Weapons.Give((WeaponHash)Enum.Parse(typeof(WeaponHash), w[1], true), 100, true, true); Host.RunFrame(); break;
                 case "pad": Host.PressControl((GTA.Control)Enum.Parse(typeof(GTA.Control), w[1], true)); if (!waiting) Host.RunFrames(5); break;
                 default:
                     Host.PressKey(ParseKey(w[0]));
