@@ -75,32 +75,29 @@ public partial class Dealership_Management : Script
 
     private int servicesLastDay = -1;
 
-    // One line per dealership: the name, then the profile's fields, split by '|'.
+    // name|HasCCTV|CCTV_On|notify customer|notify thief|notify guard|HasClock|HasGuard|Guard_Active|weapon|
+    // GuardPlaced|guard x|y|z|heading|paid electricity|rent|CCTV|guard|BillsPaid|unpaid CCTV|unpaid guard|
+    // PaymentFailures|DaysActive|ThiefThreshold|CustomersSinceLastThief
     private void LoadServices()
     {
         dealershipServices.Clear();
-        string[] lines;
-        try { lines = File.Exists(servicesFile) ? File.ReadAllLines(servicesFile) : new string[0]; } catch { return; }
-        var ci = CultureInfo.InvariantCulture;
-        foreach (string line in lines)
+        foreach (string line in ReadSaveLines(servicesFile))
         {
-            string[] f = line.Split('|');
-            if (f.Length < 26 || f[0].Length == 0) continue;
             try
             {
+                string[] f = line.Split('|');
+                if (f.Length < 26) continue;
                 var p = new ServiceProfile
                 {
                     HasCCTV = bool.Parse(f[1]), CCTV_On = bool.Parse(f[2]), CCTV_Notify_Customer = bool.Parse(f[3]),
                     CCTV_Notify_Thief = bool.Parse(f[4]), CCTV_Notify_Guard = bool.Parse(f[5]), HasClock = bool.Parse(f[6]),
-                    HasGuard = bool.Parse(f[7]), Guard_Active = bool.Parse(f[8]), GuardWeaponHash = uint.Parse(f[9], ci),
-                    GuardPlaced = bool.Parse(f[10]),
-                    GuardPos = new Vector3(float.Parse(f[11], ci), float.Parse(f[12], ci), float.Parse(f[13], ci)),
-                    GuardHeading = float.Parse(f[14], ci),
+                    HasGuard = bool.Parse(f[7]), Guard_Active = bool.Parse(f[8]), GuardWeaponHash = uint.Parse(f[9], inv),
+                    GuardPlaced = bool.Parse(f[10]), GuardPos = new Vector3(ParseF(f[11]), ParseF(f[12]), ParseF(f[13])), GuardHeading = ParseF(f[14]),
                     Paid_Electricity = bool.Parse(f[15]), Paid_Rent = bool.Parse(f[16]), Paid_CCTV = bool.Parse(f[17]),
                     Paid_Guard = bool.Parse(f[18]), BillsPaid = bool.Parse(f[19]),
-                    UnpaidStreak_CCTV = int.Parse(f[20], ci), UnpaidStreak_Guard = int.Parse(f[21], ci),
-                    PaymentFailures = int.Parse(f[22], ci), DaysActive = int.Parse(f[23], ci),
-                    ThiefThreshold = int.Parse(f[24], ci), CustomersSinceLastThief = int.Parse(f[25], ci)
+                    UnpaidStreak_CCTV = int.Parse(f[20], inv), UnpaidStreak_Guard = int.Parse(f[21], inv),
+                    PaymentFailures = int.Parse(f[22], inv), DaysActive = int.Parse(f[23], inv),
+                    ThiefThreshold = int.Parse(f[24], inv), CustomersSinceLastThief = int.Parse(f[25], inv)
                 };
                 dealershipServices[f[0]] = p;
                 // A guard on duty comes back to its post when the script starts.
@@ -112,18 +109,14 @@ public partial class Dealership_Management : Script
 
     private void SaveServices()
     {
-        try
+        WriteSaveLines(servicesFile, dealershipServices.Select(kv =>
         {
-            File.WriteAllLines(servicesFile, dealershipServices.Select(kv =>
-            {
-                var p = kv.Value;
-                return FormattableString.Invariant($"{kv.Key}|{p.HasCCTV}|{p.CCTV_On}|{p.CCTV_Notify_Customer}|{p.CCTV_Notify_Thief}|{p.CCTV_Notify_Guard}|{p.HasClock}|")
-                    + FormattableString.Invariant($"{p.HasGuard}|{p.Guard_Active}|{p.GuardWeaponHash}|{p.GuardPlaced}|{p.GuardPos.X:R}|{p.GuardPos.Y:R}|{p.GuardPos.Z:R}|{p.GuardHeading:R}|")
-                    + FormattableString.Invariant($"{p.Paid_Electricity}|{p.Paid_Rent}|{p.Paid_CCTV}|{p.Paid_Guard}|{p.BillsPaid}|{p.UnpaidStreak_CCTV}|{p.UnpaidStreak_Guard}|")
-                    + FormattableString.Invariant($"{p.PaymentFailures}|{p.DaysActive}|{p.ThiefThreshold}|{p.CustomersSinceLastThief}");
-            }));
-        }
-        catch { }
+            var p = kv.Value;
+            return string.Join("|", kv.Key, p.HasCCTV, p.CCTV_On, p.CCTV_Notify_Customer, p.CCTV_Notify_Thief, p.CCTV_Notify_Guard, p.HasClock,
+                p.HasGuard, p.Guard_Active, p.GuardWeaponHash.ToString(inv), p.GuardPlaced, F(p.GuardPos.X), F(p.GuardPos.Y), F(p.GuardPos.Z), F(p.GuardHeading),
+                p.Paid_Electricity, p.Paid_Rent, p.Paid_CCTV, p.Paid_Guard, p.BillsPaid, p.UnpaidStreak_CCTV.ToString(inv), p.UnpaidStreak_Guard.ToString(inv),
+                p.PaymentFailures.ToString(inv), p.DaysActive.ToString(inv), p.ThiefThreshold.ToString(inv), p.CustomersSinceLastThief.ToString(inv));
+        }));
     }
 
     /// <summary>

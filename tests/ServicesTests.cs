@@ -133,7 +133,7 @@ public class ServicesTests
         Assert.True(Profile.HasClock);
         Assert.False(Field<bool>(Main, "clockEnabled"));
         Assert.True(Field<bool>(Main, "clock24h"));
-        Assert.Equal(System.Drawing.Color.Red, Field<System.Drawing.Color>(Main, "clockColor"));
+        Assert.Equal(System.Drawing.Color.Red.ToArgb(), Field<System.Drawing.Color>(Main, "clockColor").ToArgb());
         Assert.Equal(0.61f, Field<float>(Main, "clockScale"), 3);
     }
 
