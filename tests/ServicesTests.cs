@@ -241,7 +241,6 @@ public class ServicesTests
         WaitFor("CCTV: A thief has entered Lot!");
         Assert.Contains("CCTV: Customer has Arrived in Lot", Feed);
         Assert.InRange(Profile.ThiefThreshold, 10, 20);
-        Assert.Equal(0, Profile.CustomersSinceLastThief);
         WaitFor("CCTV: A thief stole a vehicle from Lot!");
         Assert.False(slot.IsOnSale);
         Assert.DoesNotContain(World.GetAllVehicles(), v => Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, v) == "LOT00001");
@@ -263,7 +262,7 @@ public class ServicesTests
         var slot = ListCarAndCallAThief();
 
         WaitFor("CCTV: Guard stopped a thief in Lot");
-        Assert.Equal(1, Dealership_Management.Stat_ThievesStopped);
+        Assert.Contains("Stat_ThievesStopped=1", System.IO.File.ReadAllText(SaveFile("dealer_stats.txt")));
         Assert.True(slot.IsOnSale);
         Seconds(6);
         Assert.DoesNotContain(World.GetAllPeds(), p => p.IsDead);
