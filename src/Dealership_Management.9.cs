@@ -69,10 +69,13 @@ public partial class Dealership_Management : Script
     // Thieves killed by a guard or by the player; the Defense missions count them.
     public static int Stat_ThievesStopped;
 
+    // The bills view's last payment of each dealership (set at Checkout).
     private Dictionary<string, ServiceProfile> lastPaidProfiles = new Dictionary<string, ServiceProfile>();
+    // Daily cost of one parking slot in the expected bill; fee added to a closeout bill that has a leaving fee.
     private int parkingSlotCostPerLot = 100;
     private int eFeeInterest = 10;
 
+    // The in-game day the bills belong to (-1 until the first tick).
     private int servicesLastDay = -1;
 
     // name|HasCCTV|CCTV_On|notify customer|notify thief|notify guard|HasClock|HasGuard|Guard_Active|weapon|
