@@ -442,6 +442,8 @@ public partial class Dealership_Management : Script
                         // closes every open dealership.
                         Game.Player.Wanted.ApplyWantedLevelChangeNow(false);
                         copStingCustomer.Ped.Task.Combat(Game.Player.Character);
+                        // No longer a customer: not walked back to the car nor offered a deal.
+                        copStingCustomer.HeadingBack = true;
                         
                         // Guards join the fight
                         foreach (var g in activeGuards)
@@ -738,6 +740,8 @@ public partial class Dealership_Management : Script
         negotiationCustomer = c;
         negotiationSlot = slot;
         negotiationOfferShown = false;
+        // An undercover cop's talk ends in the sting instead of an offer.
+        if (c.CustomerType == "Cop") { copStingActive = true; copStingCustomer = c; copStingSlot = slot; }
 
         negotiationDialogue = new System.Collections.Generic.List<string>();
         negotiationDialogueIndex = 0;

@@ -12,11 +12,6 @@ public partial class Dealership_Management
     // --- issue 3: saving and loading (+ issue 8: personal vehicles) ---
     // --- issue 4: input and settings ---
     // --- issue 5: dealerships, slots, customers ---
-    private int GetNextDealershipCost() { return 0; }
-    private string FormatVector3(Vector3 v) { return ""; }
-    private int GetRandomSpawnDelayMs() { return 30000; }
-    private void SetupSlotMenu(UIMenu menu, string dName) { }
-    private void HandleSetEntrance(string dName) { }
     // --- issue 6: services ---
     // --- issue 7: dealer core ---
     private void RefreshDealerCoreMenu() { }
