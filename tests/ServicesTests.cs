@@ -40,9 +40,9 @@ public class ServicesTests
 
     static ServiceProfile Profile => Field<Dictionary<string, ServiceProfile>>(Main, "dealershipServices")["Lot"];
 
-    static void WaitFor(string text)
+    static void WaitFor(string text, int seconds = 120)
     {
-        for (int i = 0; i < 120 && !Feed.Contains(text); i++) Seconds(1);
+        for (int i = 0; i < seconds && !Feed.Contains(text); i++) Seconds(1);
         Assert.Contains(text, Feed);
     }
 
@@ -55,20 +55,30 @@ public class ServicesTests
         CloseMenus();
     }
 
-    // An open dealership with its entrance at the player and a car listed 20 m away; the next
-    // customer brings a thief.
-    static ParkingSlot ListCarAndCallAThief()
+    // "Lot" with CCTV, its entrance 15 m south of its one slot, an adder listed there, opened.
+    static ParkingSlot ListedLot()
     {
-        var model = new Model("adder");
-        model.Request(0);
-        var car = World.CreateVehicle(model, new Vector3(20, 0, 0), 0f);
-        Function.Call(Hash.SET_VEHICLE_NUMBER_PLATE_TEXT, car, "LOT00001");
-        var slot = new ParkingSlot { Name = "Slot 1", Position = car.Position, IsOnSale = true, Price = 50000, Plate = "LOT00001", ModelName = "adder" };
-        Field<Dictionary<string, Vector3>>(Main, "dealershipEntrances")["Lot"] = Vector3.Zero;
-        Field<Dictionary<string, List<ParkingSlot>>>(Main, "parkingSlots")["Lot"] = new List<ParkingSlot> { slot };
-        Field<Dictionary<string, bool>>(Main, "dealershipOpenStatus")["Lot"] = true;
-        Profile.ThiefThreshold = 1;
-        return slot;
+        StartWithDealership();
+        BuyCctv();
+        Teleport(0, -15, 0);
+        OpenDealership("Lot");
+        for (int i = 0; i < 20 && !Selected.Contains("Set Entrance"); i++) Press(Keys.Down);
+        Host.PressKey(Keys.Return);
+        Host.PressKey(Keys.Y); // to the confirmation, which waits
+        Seconds(1);
+        Teleport(0, 5, 0);
+        OpenDealership("Lot");
+        Pick("Parking Slots");
+        Pick("Add Slot Here");
+        CloseMenus();
+        OpenDealership("Lot");
+        Pick("Status: Closed");
+        CloseMenus();
+        Host.GiveVehicle("adder");
+        Type("50000");
+        Press(Keys.E);
+        Host.LeaveVehicle();
+        return Field<Dictionary<string, List<ParkingSlot>>>(Main, "parkingSlots")["Lot"][0];
     }
 
     [Fact]
@@ -232,18 +242,19 @@ public class ServicesTests
     }
 
     [Fact]
-    public void WithoutAGuardTheThiefStealsTheListedCar()
+    public void WithoutAGuardTheThiefOfTheTenthToTwentiethCustomerStealsTheListedCar()
     {
-        StartWithDealership();
-        BuyCctv();
-        var slot = ListCarAndCallAThief();
+        var slot = ListedLot();
+        string plate = slot.Plate;
+        Assert.True(slot.IsOnSale);
 
-        WaitFor("CCTV: A thief has entered Lot!");
-        Assert.Contains("CCTV: Customer has Arrived in Lot", Feed);
-        Assert.InRange(Profile.ThiefThreshold, 10, 20);
+        WaitFor("CCTV: A thief has entered Lot!", 1500);
+        // The thief comes with a customer, announced just after it.
+        int customers = Host.Feed.TakeWhile(l => l != "CCTV: A thief has entered Lot!").Count(l => l == "CCTV: Customer has Arrived in Lot") + 1;
+        Assert.InRange(customers, 10, 20);
         WaitFor("CCTV: A thief stole a vehicle from Lot!");
         Assert.False(slot.IsOnSale);
-        Assert.DoesNotContain(World.GetAllVehicles(), v => Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, v) == "LOT00001");
+        Assert.DoesNotContain(World.GetAllVehicles(), v => Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, v) == plate);
         Assert.Equal(0, Game.Player.Money);
         Assert.Equal(0, Dealership_Management.Stat_ThievesStopped);
     }
@@ -251,21 +262,19 @@ public class ServicesTests
     [Fact]
     public void AGuardStopsTheThief()
     {
-        StartWithDealership();
-        BuyCctv();
+        var slot = ListedLot();
         Game.Player.Money = 500000;
         OpenServices("Lot");
         Pick("Security Guard");
         Pick("Hire Security Guard");
-        Teleport(10, 0, 0);
+        Teleport(5, 0, 0);
         Press(Keys.Y);
-        var slot = ListCarAndCallAThief();
 
-        WaitFor("CCTV: Guard stopped a thief in Lot");
+        WaitFor("CCTV: Guard stopped a thief in Lot", 1500);
         Assert.Contains("Stat_ThievesStopped=1", System.IO.File.ReadAllText(SaveFile("dealer_stats.txt")));
         Assert.True(slot.IsOnSale);
         Seconds(6);
         Assert.DoesNotContain(World.GetAllPeds(), p => p.IsDead);
-        Assert.Equal(new Vector3(10, 0, 0), GuardPed.Position);
+        Assert.Equal(new Vector3(5, 0, 0), GuardPed.Position);
     }
 }
