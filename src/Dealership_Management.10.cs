@@ -55,6 +55,9 @@ public partial class Dealership_Management : Script
 
     private readonly List<Mission> defenseMissions = new List<Mission>
     {
+        new Mission("defense_first", "Stop a thief", () => Stat_ThievesStopped, 1, 1),
+        new Mission("defense_5", "Stop 5 thieves", () => Stat_ThievesStopped, 5, 3),
+        new Mission("defense_20", "Stop 20 thieves", () => Stat_ThievesStopped, 20, 5),
     };
 
     private readonly List<Mission> miscMissions = new List<Mission>
