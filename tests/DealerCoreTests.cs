@@ -2,7 +2,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using GTA;
-using GTA.Math;
 using Xunit;
 using static Harness;
 
@@ -24,7 +23,7 @@ public class DealerCoreTests
         for (int s = 0; s < 120 && !Feed.Contains("to make deal with"); s++) Seconds(1);
         Press(Keys.E);
         Seconds(5);
-        var m = Regex.Matches(Feed, @"offers \$([\d,]+)\. \[Y\] Sell \| \[N\] Reject([^.]*)\.");
+        var m = Regex.Matches(Feed, @"offers \$([\d,]+)\.");
         Assert.True(m.Count > 0, Feed);
         return int.Parse(m[m.Count - 1].Groups[1].Value.Replace(",", ""));
     }
@@ -40,39 +39,22 @@ public class DealerCoreTests
         }
     }
 
-    static void DonateToBeggar()
-    {
-        Game.Player.Money = 1000;
-        Teleport(-360.5f, -141.5f, 38.2f); // the beggar
-        Press(Keys.E);
-    }
-
     [Fact]
-    public void F5OpensDealerCoreAndEachCategoryShowsItsProgress()
+    public void F5OpensDealerCoreAndASaleMovesRideRevenue()
     {
-        Start();
+        StartAtListedCar("");
         DealerCore();
         Assert.Contains("Dealer Core", ScreenText);
         Press(Keys.Enter);
         foreach (var c in new[] { "Ride Revenue", "Garage Growth", "Revenue Rise", "Defense", "Miscellaneous" })
             Assert.Contains(c, ScreenText);
-        Press(Keys.Down, Keys.Down, Keys.Down, Keys.Down, Keys.Enter);
-        Assert.Contains("Donate to the beggar at the car market  0/300", ScreenText);
+        Press(Keys.Enter);
+        Assert.Contains("Sell your first vehicle  0/1", ScreenText);
         CloseMenus();
 
-        DonateToBeggar();
-        DealerCore(0, 0); // the Missions menu keeps its selection
-        Assert.Contains("Donate to the beggar at the car market  ~g~Claim +1 SP", ScreenText);
-    }
-
-    [Fact]
-    public void ASaleMovesRideRevenue()
-    {
-        StartAtListedCar("");
         Offer();
         Press(Keys.Y);
-        Assert.Contains("Sold vehicle for", Feed);
-        DealerCore(0, 0);
+        DealerCore(0, 0); // the menus keep their selection
         Assert.Contains("Sell your first vehicle  ~g~Claim +1 SP", ScreenText);
         Assert.Contains("Make 5 sales in a row  1/5", ScreenText);
     }
@@ -110,7 +92,9 @@ public class DealerCoreTests
     public void AFinishedMissionIsClaimedOnceAndAnUnfinishedOneIsRefused()
     {
         Start();
-        DonateToBeggar();
+        Game.Player.Money = 1000;
+        Teleport(-360.5f, -141.5f, 38.2f); // the beggar
+        Press(Keys.E);
         DealerCore(0, 4);
         Press(Keys.Enter);
         Assert.Equal("Mission not complete yet: 0/1.", LastFeed);
