@@ -44,6 +44,7 @@ namespace GTA
         static readonly List<string> screen = new List<string>();
         static Script current;
         static int nextHandle = 1, clockMs, frameNo, depth, framesWaited;
+        static bool inputApplied; // the last frame applied an input event
         static string subtitle;
         static int subtitleUntil;
 
@@ -230,7 +231,8 @@ namespace GTA
             bool added = s != null && waiting.Add(s);
             try
             {
-                if (idle && !HasInput && Idle != null) Idle();
+                // The frame after an input is the script's to act on it: the host is asked for more only after that.
+                if (idle && !HasInput && !inputApplied && Idle != null) Idle();
                 for (int i = 0; i < n; i++)
                 {
                     if (++framesWaited > 20000) throw new InvalidOperationException("A script waited more than 20000 frames without input.");
@@ -257,7 +259,8 @@ namespace GTA
                 ThePlayer.Wanted.Update();
 
                 Keys? key = null;
-                if (inputs.Count > 0)
+                inputApplied = inputs.Count > 0;
+                if (inputApplied)
                 {
                     framesWaited = 0;
                     object ev = inputs.Dequeue();
