@@ -154,9 +154,14 @@ public partial class Dealership_Management : Script
             skillsMenu.AddItem(item);
             skillsMenu.BindMenuToItem(s.Item3, item);
         }
+        AddSkillPointsItem(skillsMenu);
+    }
+
+    private void AddSkillPointsItem(UIMenu menu)
+    {
         var pointsItem = new UIMenuItem("Skill Points", "Earned from sales and missions.") { Enabled = false };
         pointsItem.SetRightLabel(skillPoints.ToString());
-        skillsMenu.AddItem(pointsItem);
+        menu.AddItem(pointsItem);
     }
 
     private void RefreshDealerSkillMenu() { BuildSkillMenu(dealerSkillMenu, "Dealer", () => skillLevel_Dealer, lvl => skillLevel_Dealer = lvl); }
@@ -177,9 +182,7 @@ public partial class Dealership_Management : Script
         var levelItem = new UIMenuItem("Level", "Current level of the " + name + " skill.") { Enabled = false };
         levelItem.SetRightLabel(level > 0 ? $"{level}/5" : "Locked");
         menu.AddItem(levelItem);
-        var pointsItem = new UIMenuItem("Skill Points", "Earned from sales and missions.") { Enabled = false };
-        pointsItem.SetRightLabel(skillPoints.ToString());
-        menu.AddItem(pointsItem);
+        AddSkillPointsItem(menu);
         upgradeItem.Activated += (sender, selected) => {
             int current = getLevel();
             if (current >= 5) { Notification.PostTicker(name + " is already at max level.", true, false); return; }

@@ -257,12 +257,7 @@ public partial class Dealership_Management : Script
                     SecondaryColor = int.Parse(p[7], inv)
                 };
                 Model m = int.TryParse(sv.Model, out int hash) ? new Model(hash) : new Model(sv.Model);
-                if (!m.IsLoaded)
-                {
-                    m.Request(5000);
-                    int waitUntil = Game.GameTime + 3000;
-                    while (!m.IsLoaded && Game.GameTime < waitUntil) Script.Yield();
-                }
+                LoadModel(m, 3000);
                 var v = World.CreateVehicle(m, sv.Position, sv.Heading);
                 try { m.MarkAsNoLongerNeeded(); } catch { }
                 if (v == null || !v.Exists()) continue;
@@ -276,6 +271,18 @@ public partial class Dealership_Management : Script
             }
             catch { }
         }
+    }
+
+    // Requests the model and lets frames pass until it is loaded or the time is up.
+    private static bool LoadModel(Model m, int timeoutMs)
+    {
+        if (!m.IsLoaded)
+        {
+            m.Request(timeoutMs);
+            int waitUntil = Game.GameTime + timeoutMs;
+            while (!m.IsLoaded && Game.GameTime < waitUntil) Script.Yield();
+        }
+        return m.IsLoaded;
     }
 
     // ---------------- Unload ---------------- //

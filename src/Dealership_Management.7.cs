@@ -94,8 +94,7 @@ public partial class Dealership_Management : Script
     /// </summary>
     private void LoadSettings()
     {
-        if (!File.Exists(settingsFile)) return;
-        foreach (var line in File.ReadAllLines(settingsFile))
+        foreach (var line in ReadSaveLines(settingsFile))
         {
             int eq = line.IndexOf('=');
             if (eq <= 0) continue;

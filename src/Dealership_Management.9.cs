@@ -303,12 +303,7 @@ public partial class Dealership_Management : Script
         Model model = new Model(modelName);
         try
         {
-            if (!model.IsLoaded)
-            {
-                model.Request(500);
-                int waitStart = Game.GameTime;
-                while (!model.IsLoaded && Game.GameTime < waitStart + 1500) Script.Yield();
-            }
+            LoadModel(model, 1500);
             Ped ped = World.CreatePed(model, pos, heading);
             if (ped == null || !ped.Exists()) return null;
             ped.IsPersistent = true;

@@ -9,11 +9,11 @@ using GTA.Native;
 namespace GTA
 {
     public enum VehicleLockStatus { None, Unlocked, Locked }
-    [Flags] public enum AnimationFlags { None = 0, Loop = 1, StayInEndFrame = 2, UpperBodyOnly = 16, AllowRotation = 32 }
-    [Flags] public enum IntersectFlags { Everything = -1, Map = 1, Vehicles = 2, Peds = 4, Objects = 16 }
+    [Flags] public enum AnimationFlags { None = 0, Loop = 1 }
+    [Flags] public enum IntersectFlags { Map = 1, Objects = 16 }
     public enum BlipSprite { Standard = 1, Garage = 50, DollarSign = 108, PersonalVehicleCar = 225, RaceCar = 315 }
-    public enum BlipColor { White = 0, Red = 1, Green = 2, Blue = 3, Yellow = 5 }
-    public enum MarkerType { UpsideDownCone = 0, VerticalCylinder = 1 }
+    public enum BlipColor { White = 0, Red = 1, Green = 2, Yellow = 5 }
+    public enum MarkerType { VerticalCylinder = 1 }
 
     // Values are the one-at-a-time hashes of the game's "weapon_..." names.
     public enum WeaponHash : uint

@@ -4,7 +4,7 @@ using System.Drawing;
 
 namespace GTA.UI
 {
-    public enum Font { ChaletLondon = 0, HouseScript = 1, Monospace = 2, ChaletComprimeCologne = 4, Pricedown = 7 }
+    public enum Font { ChaletLondon = 0 }
     public enum Alignment { Center = 0, Left = 1, Right = 2 }
 
     public static class Notification
