@@ -452,11 +452,7 @@ public partial class Dealership_Management : Script
                          string dealershipName = pick.Item1;
                          var slot = pick.Item2;
         
-                         // The entrance is drawn from all entrances, independent of the chosen
-                         // dealership.
-                         var entrancesList = dealershipEntrances.ToList();
-                         var kv2 = entrancesList[rng.Next(entrancesList.Count)];
-                         Vector3 entranceBase = kv2.Value;
+                         Vector3 entranceBase = dealershipEntrances[dealershipName];
 
                          // Wanted Realism: a customer for a car the player did not buy may be an undercover cop.
                          bool isCop = WantedRealism && !IsPersonalVehicleListed(slot) && rng.NextDouble() < 0.2;

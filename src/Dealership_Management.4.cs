@@ -698,16 +698,13 @@ public partial class Dealership_Management : Script
             if (string.IsNullOrWhiteSpace(name)) return;
 
             name = name.Trim();
-            // The duplicate check runs before '|' is replaced. Names that differ only by '|'
-            // against '-' can therefore both pass this check.
+            // '|' is swapped for '-', presumably because it is reserved in saved data.
+            name = name.Replace("|", "-");
             if (dealerships.Contains(name, StringComparer.OrdinalIgnoreCase))
             {
                 GTA.UI.Notification.PostTicker("~o~Dealership already exists.", true, false);
                 return;
             }
-
-            // '|' is swapped for '-', presumably because it is reserved in saved data.
-            name = name.Replace("|", "-");
 
             // Deduct money and create dealership
             if (isFirst)

@@ -230,7 +230,7 @@ public partial class Dealership_Management : Script
                     } 
 
                     // Close the dealership
-                    CloseDealership(dName, true, false);
+                    CloseDealership(dName, false, false);
                 }
                 
                 SaveStatus();

@@ -123,7 +123,7 @@ public partial class Dealership_Management : Script
         foreach (string line in ReadSaveLines(dealersFile))
         {
             string name = line.Trim();
-            if (name.Length > 0 && !dealerships.Contains(name, StringComparer.OrdinalIgnoreCase)) dealerships.Add(name);
+            if (name.Length > 0) dealerships.Add(name);
         }
     }
 
@@ -141,7 +141,7 @@ public partial class Dealership_Management : Script
             try
             {
                 string[] p = line.Split('|');
-                if (p.Length >= 4 && dealerships.Contains(p[0])) dealershipEntrances[p[0]] = new Vector3(ParseF(p[1]), ParseF(p[2]), ParseF(p[3]));
+                if (p.Length >= 4) dealershipEntrances[p[0]] = new Vector3(ParseF(p[1]), ParseF(p[2]), ParseF(p[3]));
             }
             catch { }
         }
@@ -297,6 +297,7 @@ public partial class Dealership_Management : Script
         SaveMoney();
         UpdateAndSavePersonalVehicles();
         SaveStats();
+        SaveServices();
 
         foreach (var c in customers) try { if (c.Ped != null && c.Ped.Exists()) c.Ped.Delete(); } catch { }
         foreach (var g in activeGuards) try { if (g.Ped != null && g.Ped.Exists()) g.Ped.Delete(); } catch { }

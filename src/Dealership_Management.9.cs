@@ -281,9 +281,7 @@ public partial class Dealership_Management : Script
     /// </summary>
     private void SpawnThief(string dName)
     {
-        if (!dealershipEntrances.ContainsKey(dName) || !parkingSlots.ContainsKey(dName)) return;
         var listed = parkingSlots[dName].Where(s => s.IsOnSale).ToList();
-        if (listed.Count == 0) return;
         var slot = listed[rng.Next(listed.Count)];
 
         Ped ped = CreateServicePed(thiefModels[rng.Next(thiefModels.Length)], dealershipEntrances[dName], 0f);

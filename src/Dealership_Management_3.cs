@@ -237,8 +237,7 @@ public class Dealership_Management_3 : Script
                     }
                     else
                     {
-                        // Posted every tick while in this stage, unlike the one-shot prompts.
-                        Notification.PostTicker(Dealership_Management.GetPrompt("Interact") + " to buy Black Pass ($500,000).", true, false);
+                        GTA.UI.Screen.ShowSubtitle(Dealership_Management.GetPrompt("Interact") + " to buy Black Pass ($500,000).", 1);
                         if (Dealership_Management.IsInputJustPressed("Interact"))
                         {
                             Dealership_Management.SuppressNativeActionFor("Interact");
@@ -319,7 +318,7 @@ public class Dealership_Management_3 : Script
                         // spot's attempts are used up.
                         if (Dealership_Management.skillLevel_Bargain > 0 && !spot.BargainLocked)
                             msg += $" [{Dealership_Management.GetPrompt("Bargain")}] Bargain";
-                        Notification.PostTicker(msg, true, false);
+                        GTA.UI.Screen.ShowSubtitle(msg, 1);
 
                         if (Dealership_Management.IsInputJustPressed("Yes"))
                         {

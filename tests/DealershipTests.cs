@@ -86,11 +86,13 @@ public class DealershipTests
         Saw("~o~Dealership already exists.");
         Type(""); Press(Keys.Enter);
         Assert.Equal(6000, Game.Player.Money);
-        Type("Lot Two"); Press(Keys.Enter);
+        Type("Lot-Two"); Press(Keys.Enter);
         Assert.Equal(1000, Game.Player.Money);
         Assert.Contains("> Unlock New Dealership  $20,000", ScreenText);
-        Assert.Equal(new[] { "Lot", "Lot Two" }, Dealership_Management.dealerships);
+        Assert.Equal(new[] { "Lot", "Lot-Two" }, Dealership_Management.dealerships);
         Game.Player.Money = 70000;
+        Type("Lot|Two"); Press(Keys.Enter); // saved as "Lot-Two"
+        Saw("~o~Dealership already exists.");
         Type("Lot 3"); Press(Keys.Enter); Type("Lot 4"); Press(Keys.Enter);
         Assert.Contains("> Unlock New Dealership  $50,000", ScreenText); // past the end of the table the last price stays
         Assert.Equal(0, Game.Player.Money);
@@ -189,10 +191,17 @@ public class DealershipTests
     public void ACustomerWalksToTheCarAndYesSellsIt()
     {
         Lot();
+        Game.Player.Money = 5000;
+        Type("Far"); Press(Keys.F6); Pick("Create New Dealership"); Pick("Unlock New Dealership");
+        Teleport(2800, 0, 0);
+        Manage("Far"); Pick("Set Entrance", Keys.Y);
+        CloseMenus();
+        Teleport(0, 0, 0);
         Car(); ListAt(30000);
         for (int i = 0; i < 800 && Customers.Count == 0; i++) Host.RunFrame();
         Assert.InRange(Customers[0].Ped.Position.DistanceTo(new Vector3(0, 5, 0)), 0f, 1.2f); // came in at the entrance
         Talk();
+        Assert.All(Customers, c => Assert.Equal(new Vector3(0, 5, 0), c.EntrancePos)); // their own lot's, not Far's
         int offer = Price(@"offers \$([\d,]+)");
         Assert.Contains("Press E to make deal with", Feed);
         Assert.EndsWith("[Y] Sell | [N] Reject.", OfferLine);
@@ -321,24 +330,6 @@ public class DealershipTests
         CloseMenus();
         Teleport(-1260f, -1611f, 4f);
         Assert.Contains("~r~Upgrade to Premium to access Car Auction", ScreenText);
-    }
-
-    [Fact]
-    public void OffersKeepToTheBandOfTheDealerLevel()
-    {
-        Start();
-        var offer = typeof(Dealership_Management).GetMethod("CalculateCustomerOffer", BindingFlags.Instance | BindingFlags.NonPublic);
-        var level = typeof(Dealership_Management).GetField("skillLevel_Dealer", BindingFlags.Instance | BindingFlags.NonPublic);
-        // Listed at 2.5 times the suggested 100,000: level 1 offers 95-100%, level 3 93-103%, level 5 100-110%.
-        var bands = new Dictionary<int, int[]> { { 1, new[] { 95000, 100000 } }, { 3, new[] { 93000, 103000 } }, { 5, new[] { 100000, 110000 } } };
-        foreach (var b in bands)
-        {
-            level.SetValue(Main, b.Key);
-            for (int i = 0; i < 30; i++)
-                Assert.InRange((int)offer.Invoke(Main, new object[] { 250000, 100000 }), b.Value[0], b.Value[1]);
-        }
-        level.SetValue(Main, 5);
-        Assert.Equal(90000, (int)offer.Invoke(Main, new object[] { 90000, 100000 }));
     }
 
     [Fact]

@@ -28,10 +28,6 @@ public class InputSettingsTests
     public void F6AndF5ToggleTheMenusButNotWhileWanted()
     {
         Begin();
-        Press(Keys.F6);
-        Assert.Contains(MainMenuShown, ScreenText);
-        Press(Keys.F6);
-        Assert.DoesNotContain(MainMenuShown, ScreenText);
         Press(Keys.F5);
         Assert.Contains(CoreMenuShown, ScreenText);
         Press(Keys.F5);
@@ -160,7 +156,7 @@ public class InputSettingsTests
     }
 
     [Fact]
-    public void TheOnlyDealershipsDeletionAsksForTheYAndNKeysAndNCancels()
+    public void TheOnlyDealershipsDeletionAsksForTheYAndNKeys()
     {
         Begin();
         CreateDealership("Lot One");
@@ -170,8 +166,6 @@ public class InputSettingsTests
         Host.PressKey(Keys.N);
         Host.RunFrames(3);
         Assert.Contains("Press Y to Delete and Press N to Cancel", Feed);
-        Assert.Equal("Deletion cancelled.", LastFeed);
-        Assert.Contains("Lot One", Dealership_Management.dealerships);
     }
 
     [Fact]

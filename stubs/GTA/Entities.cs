@@ -8,7 +8,7 @@ using GTA.Native;
 
 namespace GTA
 {
-    public enum VehicleLockStatus { None, Unlocked, Locked }
+    public enum VehicleLockStatus { Unlocked, Locked }
     [Flags] public enum AnimationFlags { None = 0, Loop = 1 }
     [Flags] public enum IntersectFlags { Map = 1, Objects = 16 }
     public enum BlipSprite { Standard = 1, Garage = 50, DollarSign = 108, PersonalVehicleCar = 225, RaceCar = 315 }
@@ -18,23 +18,17 @@ namespace GTA
     // Values are the one-at-a-time hashes of the game's "weapon_..." names.
     public enum WeaponHash : uint
     {
-        Unarmed = 0xA2719263, Knife = 0x99B507EA, Bat = 0x958A4A8F, Pistol = 0x1B06D571, CombatPistol = 0x5EF9FEC4,
-        SMG = 0x2BE6766B, AssaultRifle = 0xBFEFFF6D, CarbineRifle = 0x83BF0278, PumpShotgun = 0x1D073A89,
-        SniperRifle = 0x05FC3C11, RPG = 0xB1CA77B1, Minigun = 0x42BF8A85, Grenade = 0x93E220BD, Molotov = 0x24B17070,
-        PetrolCan = 0x34A67B97, FireExtinguisher = 0x060EC506,
+        Unarmed = 0xA2719263, Pistol = 0x1B06D571, CombatPistol = 0x5EF9FEC4, SMG = 0x2BE6766B, RPG = 0xB1CA77B1,
+        Grenade = 0x93E220BD,
     }
 
-    public enum WeaponGroup { Unarmed, Melee, Pistol, SMG, AssaultRifle, Shotgun, Sniper, Heavy, Thrown, PetrolCan, FireExtinguisher }
+    public enum WeaponGroup { Unarmed, Pistol, SMG, Heavy, Thrown, PetrolCan, FireExtinguisher }
 
-    public struct RelationshipGroup
-    {
-        public int Hash { get; }
-        internal RelationshipGroup(string name) { Hash = Model.Joaat(name); }
-    }
+    public struct RelationshipGroup { }
 
     public struct Model
     {
-        static readonly Dictionary<int, string> names = new Dictionary<int, string>();
+        internal static readonly Dictionary<int, string> Names = new Dictionary<int, string>();
         internal static readonly HashSet<int> Loaded = new HashSet<int>();
         readonly string name;
 
@@ -42,13 +36,14 @@ namespace GTA
         {
             this.name = name;
             Hash = Joaat(name);
-            names[Hash] = name;
+            Names[Hash] = name;
         }
 
         public Model(int hash)
         {
             Hash = hash;
-            names.TryGetValue(hash, out name);
+            // A hash is the model: one the class table knows gets its name back.
+            if (!Names.TryGetValue(hash, out name)) name = Vehicle.classes.Keys.FirstOrDefault(n => Joaat(n) == hash);
         }
 
         public int Hash { get; }
@@ -125,7 +120,7 @@ namespace GTA
         internal static string ClampPlate(string s) { s = s ?? ""; return s.Length > 8 ? s.Substring(0, 8) : s; }
 
         // The game's class ids for the models the scripts use (0 compact ... 12 van, 18 emergency, 19 military).
-        static readonly Dictionary<string, int> classes = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
+        internal static readonly Dictionary<string, int> classes = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
         {
             ["adder"] = 7, ["zentorno"] = 7, ["t20"] = 7, ["turismo"] = 7, ["turismor"] = 7, ["osiris"] = 7, ["entityxf"] = 7,
             ["infernus"] = 7, ["cheetah"] = 7, ["nero"] = 7, ["vacca"] = 7, ["sultanrs"] = 7,
@@ -177,7 +172,7 @@ namespace GTA
         public bool BlockPermanentEvents { get; set; }
         public bool CanRagdoll { get; set; } = true;
         internal bool CanRagdollFromPlayerImpact = true, KeepTask;
-        public RelationshipGroup RelationshipGroup { get; set; } = new RelationshipGroup("CIVMALE");
+        public RelationshipGroup RelationshipGroup { get; set; }
 
         Vehicle vehicle;
         public Vehicle CurrentVehicle
@@ -231,9 +226,8 @@ namespace GTA
 
     public class Weapon
     {
-        internal Weapon(WeaponHash hash, int ammo) { Hash = hash; Ammo = ammo; }
+        internal Weapon(WeaponHash hash) { Hash = hash; }
         public WeaponHash Hash { get; }
-        public int Ammo { get; internal set; }
 
         public WeaponGroup Group
         {
@@ -242,16 +236,10 @@ namespace GTA
                 switch (Hash)
                 {
                     case WeaponHash.Unarmed: return WeaponGroup.Unarmed;
-                    case WeaponHash.Knife: case WeaponHash.Bat: return WeaponGroup.Melee;
                     case WeaponHash.Pistol: case WeaponHash.CombatPistol: return WeaponGroup.Pistol;
                     case WeaponHash.SMG: return WeaponGroup.SMG;
-                    case WeaponHash.AssaultRifle: case WeaponHash.CarbineRifle: return WeaponGroup.AssaultRifle;
-                    case WeaponHash.PumpShotgun: return WeaponGroup.Shotgun;
-                    case WeaponHash.SniperRifle: return WeaponGroup.Sniper;
-                    case WeaponHash.RPG: case WeaponHash.Minigun: return WeaponGroup.Heavy;
-                    case WeaponHash.Grenade: case WeaponHash.Molotov: return WeaponGroup.Thrown;
-                    case WeaponHash.PetrolCan: return WeaponGroup.PetrolCan;
-                    case WeaponHash.FireExtinguisher: return WeaponGroup.FireExtinguisher;
+                    case WeaponHash.RPG: return WeaponGroup.Heavy;
+                    case WeaponHash.Grenade: return WeaponGroup.Thrown;
                     default: return WeaponGroup.Pistol;
                 }
             }
@@ -261,7 +249,7 @@ namespace GTA
     public class WeaponCollection
     {
         readonly List<Weapon> owned = new List<Weapon>();
-        readonly Weapon unarmed = new Weapon(WeaponHash.Unarmed, 0);
+        readonly Weapon unarmed = new Weapon(WeaponHash.Unarmed);
         Weapon current;
 
         public Weapon Current => current ?? unarmed;
@@ -270,8 +258,7 @@ namespace GTA
         {
             if (hash == WeaponHash.Unarmed) return unarmed;
             var w = owned.FirstOrDefault(x => x.Hash == hash);
-            if (w == null) owned.Add(w = new Weapon(hash, 0));
-            w.Ammo += ammo;
+            if (w == null) owned.Add(w = new Weapon(hash));
             if (equipNow) current = w;
             return w;
         }

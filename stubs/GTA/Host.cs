@@ -69,7 +69,7 @@ namespace GTA
         {
             foreach (var e in Entities) e.Deleted = true;
             foreach (var b in Blips) b.Deleted = true;
-            Entities.Clear(); Blips.Clear(); AnimDicts.Clear(); Model.Loaded.Clear();
+            Entities.Clear(); Blips.Clear(); AnimDicts.Clear(); Model.Loaded.Clear(); Model.Names.Clear();
             scripts.Clear(); waiting.Clear(); inputs.Clear(); typed.Clear(); Feed.Clear(); screen.Clear();
             JustPressed.Clear(); Disabled.Clear(); KeysDown.Clear();
             current = null; GameTimeMs = 0; clockMs = 0; framesWaited = 0;
@@ -77,7 +77,7 @@ namespace GTA
             PlayerControlsDisabled = FadedOut = LastInputWasGamepad = TextWanted = false;
             subtitle = null;
             ThePlayer = new Player();
-            PlayerPed = new Ped(new Model("player_zero"), Vector3.Zero, 0f) { RelationshipGroup = new RelationshipGroup("PLAYER") };
+            PlayerPed = new Ped(new Model("player_zero"), Vector3.Zero, 0f);
             Entities.Add(PlayerPed);
         }
 

@@ -30,11 +30,8 @@ namespace GTA.Native
         public InputArgument(object value) { Value = value; }
 
         public static implicit operator InputArgument(bool v) => new InputArgument(v);
-        public static implicit operator InputArgument(byte v) => new InputArgument((int)v);
         public static implicit operator InputArgument(int v) => new InputArgument(v);
-        public static implicit operator InputArgument(uint v) => new InputArgument((int)v);
         public static implicit operator InputArgument(float v) => new InputArgument(v);
-        public static implicit operator InputArgument(double v) => new InputArgument((float)v);
         public static implicit operator InputArgument(string v) => new InputArgument(v);
         public static implicit operator InputArgument(Entity v) => new InputArgument(v);
 
