@@ -207,9 +207,9 @@ public partial class Dealership_Management : Script
                     World.DrawMarker(GTA.MarkerType.VerticalCylinder, slot.Position, Vector3.Zero, Vector3.Zero, markerScale, Color.Yellow);
 
                     // Markers are drawn for every slot, but proximity is checked only while the
-                    // player is in a vehicle, and only against slots not yet on sale.
+                    // player is in a vehicle, only against slots not yet on sale, until one is found.
                     GTA.Vehicle pv = Game.Player.Character.CurrentVehicle;
-                    if (pv != null && pv.Exists() && !slot.IsOnSale)
+                    if (nearbySlot == null && pv != null && pv.Exists() && !slot.IsOnSale)
                     {
                         float dist = pv.Position.DistanceTo(slot.Position);
                         if (dist <= 3.0f)
@@ -227,13 +227,9 @@ public partial class Dealership_Management : Script
                                 string niceName = modelName.Replace("_", " ");
                                 GTA.UI.Notification.PostTicker($"{GetPrompt("Interact")} to list this {niceName} for sale. Suggested price: ${suggested:N0}.", true, false);
                             }
-                            break;
                         }
                     }
                 }
-                // Leaves the outer loop once a slot is found. Markers for the remaining
-                // dealerships are not drawn on that tick.
-                if (nearbySlot != null) break;
             }
             if (nearbySlot == null) nearbyNotified = false;
 
@@ -797,7 +793,7 @@ public partial class Dealership_Management : Script
         {
             // Accepting offer
             negotiationDialogue.Add(negotiationCustomer.DisplayName + ": " + customerOpening);
-            negotiationDialogue.Add($"Seller: {sellerReply} (Listed ${slot.Price:N0})");
+            negotiationDialogue.Add($"Seller: {sellerReply} (Listed ${listed:N0})");
             negotiationDialogue.Add(negotiationCustomer.DisplayName + ": Alright — I'll take it at that price.");
             string farewell = customerFarewells[rng.Next(customerFarewells.Length)];
             negotiationDialogue.Add(negotiationCustomer.DisplayName + ": " + farewell);
@@ -806,7 +802,7 @@ public partial class Dealership_Management : Script
         {
             // Lower offer
             negotiationDialogue.Add(negotiationCustomer.DisplayName + ": " + customerOpening);
-            negotiationDialogue.Add($"Seller: {sellerReply} (Listed ${slot.Price:N0})");
+            negotiationDialogue.Add($"Seller: {sellerReply} (Listed ${listed:N0})");
             if (rng.NextDouble() < 0.9)
             {
                 negotiationDialogue.Add(negotiationCustomer.DisplayName + ": " + customerCounter);

@@ -841,9 +841,25 @@ public partial class Dealership_Management : Script
         }
     }
     
+    /// <summary>
+    /// Takes the submenus of a menu that is about to be rebuilt out of the pool, all but the shared
+    /// CCTV and guard menus, unless one of them is on screen.
+    /// </summary>
+    private void RemoveSubMenusFromPool(UIMenu menu)
+    {
+        var old = SubMenusOf(menu).ToList();
+        if (!old.Any(m => m.Visible)) _menuPool.ToList().RemoveAll(old.Contains);
+    }
+
+    private IEnumerable<UIMenu> SubMenusOf(UIMenu menu)
+    {
+        return menu.Children.Values.Where(m => m != cctvMenu && m != guardMenu).SelectMany(m => SubMenusOf(m).Concat(new[] { m }));
+    }
+
     // Menu Refreshers
     private void RefreshManageMenu()
     {
+        RemoveSubMenusFromPool(manageMenu);
         manageMenu.Clear();
         dealershipStatusItems.Clear();
 
@@ -1206,6 +1222,8 @@ public partial class Dealership_Management : Script
                     // Also update the parent item's text so it reflects the service state immediately
                     UIMenuItem parentItem = item;
 
+                    // One handler a service submenu, however often its item is selected.
+                    if (!wiredServiceSubMenus.Add(serviceSubMenu)) return;
                     serviceSubMenu.OnItemSelect += (snd, it, idx) =>
                     {
                         if (idx < 4) // Option: Free, Paid, or Remove
@@ -1257,8 +1275,9 @@ public partial class Dealership_Management : Script
                                 // Handle removal refund properly: Clear state first, then refund outside check block
                                 if (needsRefund)
                                 {
-                                    // Temporarily mark as None to accurately calculate refund amounts
-                                    profile.Services[rootServiceName] = "None";
+                                    // Temporarily mark as None to accurately calculate refund amounts; a
+                                    // removal keeps the state for its Free check and clears it below.
+                                    if (word != "Remove") profile.Services[rootServiceName] = "None";
 
                                     if (rootServiceName == "Garage" && profile.GarageLift > 0) refundCost = profile.GarageLift;
                                     else if (rootServiceName == "Security" && profile.Guard > 0) { refundCost = profile.Guard; profile.GuardLot = false; }
@@ -1433,6 +1452,7 @@ public partial class Dealership_Management : Script
     {
         menu.OnMenuOpen += (sender) =>
         {
+            RemoveSubMenusFromPool(menu);
             menu.Clear();
             if (!dealershipServices.ContainsKey(dName)) dealershipServices[dName] = new ServiceProfile();
 

@@ -246,6 +246,7 @@ public partial class Dealership_Management : Script
     private void SetupServicesSubmenu(UIMenu manageMenu, string dName)
     {
         manageMenu.OnMenuOpen += (menuSender) => {
+            RemoveSubMenusFromPool(manageMenu);
             manageMenu.Clear();
             // A profile is created on first open, so later lookups in this menu and in the bills
             // menu find one.
@@ -261,7 +262,8 @@ public partial class Dealership_Management : Script
             manageMenu.AddItem(itemCCTV);
             
             // Bind CCTV Submenu
-            cctvMenu.OnMenuOpen += (sender) => {
+            cctvMenu.OnMenuOpen -= cctvMenuOpenHandler;
+            cctvMenuOpenHandler = (sender) => {
                 cctvMenu.Clear();
                 if (!prof.HasCCTV) {
                     var itemBuy = new UIMenuItem("Buy CCTV System", "Cost: $100,000");
@@ -295,15 +297,18 @@ public partial class Dealership_Management : Script
                     cctvMenu.AddItem(notifGuard);
 
                     // One handler covers all four checkboxes. Each change is saved right away.
-                    cctvMenu.OnCheckboxChange += (sender2, item, checked_) => {
+                    cctvMenu.OnCheckboxChange -= cctvCheckboxHandler;
+                    cctvCheckboxHandler = (sender2, item, checked_) => {
                         if (item == cctvStatus) prof.CCTV_On = checked_;
                         if (item == notifCust) prof.CCTV_Notify_Customer = checked_;
                         if (item == notifThief) prof.CCTV_Notify_Thief = checked_;
                         if (item == notifGuard) prof.CCTV_Notify_Guard = checked_;
                         SaveServices();
                     };
+                    cctvMenu.OnCheckboxChange += cctvCheckboxHandler;
                 }
             };
+            cctvMenu.OnMenuOpen += cctvMenuOpenHandler;
             manageMenu.BindMenuToItem(cctvMenu, itemCCTV);
 
             // 2. CLOCK SERVICE
@@ -312,12 +317,13 @@ public partial class Dealership_Management : Script
             manageMenu.AddItem(itemClock);
             
             // A new clock submenu is created and added to the pool on each open of the services
-            // menu.
+            // menu; the one before was taken out of the pool above.
             var clockSubMenu = new UIMenu("Clock Service", "Manage Clock");
             _menuPool.Add(clockSubMenu);
             manageMenu.BindMenuToItem(clockSubMenu, itemClock);
             
             clockSubMenu.OnMenuOpen += (sender) => {
+                 RemoveSubMenusFromPool(clockSubMenu);
                  clockSubMenu.Clear();
                  if (!prof.HasClock) {
                      var itemBuy = new UIMenuItem("Buy Clock Service", "Cost: $5,000");
@@ -402,7 +408,8 @@ public partial class Dealership_Management : Script
             itemGuard.SetRightLabel(prof.HasGuard ? "~g~OWNED" : "~r~NOT OWNED");
             manageMenu.AddItem(itemGuard);
             
-            guardMenu.OnMenuOpen += (sender) => {
+            guardMenu.OnMenuOpen -= guardMenuOpenHandler;
+            guardMenuOpenHandler = (sender) => {
                  // Hiding inside OnMenuOpen is done on purpose so the menu opens fresh, as the
                  // inline note says.
                  guardMenu.Visible = false; // Close self current instance to ensure fresh open
@@ -453,9 +460,9 @@ public partial class Dealership_Management : Script
                      var giveWeapon = new UIMenuItem("Give your Weapon to Guard", "Give your currently equipped weapon to the guard.");
                      guardMenu.AddItem(giveWeapon);
 
-                     // This OnItemSelect handler is added on every open, next to the handlers from
-                     // earlier opens.
-                     guardMenu.OnItemSelect += (sender2, item, index) => {
+                     // This OnItemSelect handler replaces the one of the last open.
+                     guardMenu.OnItemSelect -= guardItemSelectHandler;
+                     guardItemSelectHandler = (sender2, item, index) => {
                          if (item == statusItem) {
                              prof.Guard_Active = !prof.Guard_Active;
                              SaveServices();
@@ -512,8 +519,10 @@ public partial class Dealership_Management : Script
                              }
                          }
                      };
+                     guardMenu.OnItemSelect += guardItemSelectHandler;
                  }
             };
+            guardMenu.OnMenuOpen += guardMenuOpenHandler;
             manageMenu.BindMenuToItem(guardMenu, itemGuard);
         };
     }

@@ -35,6 +35,12 @@ public partial class Dealership_Management : Script
     private UIMenu servicesMenu;
     private UIMenu cctvMenu;
     private UIMenu guardMenu;
+    // The handlers of the shared CCTV and guard menus, replaced (not added to) on each open.
+    private MenuOpenEvent cctvMenuOpenHandler, guardMenuOpenHandler;
+    private CheckboxChangeEvent cctvCheckboxHandler;
+    private ItemSelectEvent guardItemSelectHandler;
+    // The service submenus that already have their Free/Paid/Remove handler.
+    private readonly HashSet<UIMenu> wiredServiceSubMenus = new HashSet<UIMenu>();
     private UIMenu rideRevenueMenu;
     private UIMenu garageGrowthMenu;
     private UIMenu revenueRiseMenu;
@@ -219,7 +225,7 @@ public partial class Dealership_Management : Script
     };
     private readonly string[] paramedicModels = new[] { "s_m_m_paramedic_01" };
     private readonly string[] copModels = new[] { "s_m_y_cop_01", "s_m_m_fibsec_01", "s_m_m_armoured_01", "s_m_m_security_01" };
-    private readonly string[] firefighterModels = new[] { "s_m_m_ups_02" };
+    private readonly string[] firefighterModels = new[] { "s_m_y_fireman_01" };
 
     /// <summary>
     /// Names are compared case-insensitively, so "POLICE" and "police" both match.
@@ -377,8 +383,6 @@ public partial class Dealership_Management : Script
 
             guardMenu = new UIMenu("Security Guard", "Manage Security Guard.");
             _menuPool.Add(guardMenu);
-            // bargainSkillMenu was already added above, so it is in the pool twice.
-            _menuPool.Add(bargainSkillMenu);
 
             var createItem = new UIMenuItem("Create New Dealership", "Open the menu to unlock a new dealership location.");
             mainMenu.AddItem(createItem);

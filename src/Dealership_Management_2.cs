@@ -161,7 +161,7 @@ public class Dealership_Management_2 : Script
                     if (p == null || !p.Exists() || p.IsPlayer) continue;
                     string m = p.Model.ToString();
                     if (string.IsNullOrEmpty(m)) continue;
-                    if (!m.Equals(modelName, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!m.Equals(modelName, StringComparison.OrdinalIgnoreCase) && p.Model.Hash != new Model(modelName).Hash) continue;
                     if (p.Position.DistanceTo(pos) <= radius)
                     {
                         try { p.Delete(); } catch { }
@@ -300,6 +300,8 @@ public class Dealership_Management_2 : Script
             spot.PlayerNotified = false;
             spot.PaymentPromptShown = false;
         }
+        // A selection made before the reseed is gone with its car.
+        selectedMarketSpot = null;
 
         // Fill each spot with a random vehicle until every spot has one.
         // We do this per-spot: attempt creation (prefer rare chance), and retry models when a creation fails.

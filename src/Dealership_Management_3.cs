@@ -331,8 +331,7 @@ public class Dealership_Management_3 : Script
                                 Dealership_Management.TriggerSaveStats();
                                 
                                 Notification.PostTicker($"Vehicle purchased for ${(int)spot.CurrentOffer:N0}.", true, false);
-                                // Money is taken and the stat counted even if the vehicle has been
-                                // removed; in that case only the spot is marked sold.
+                                // A negotiation only starts at a spot whose vehicle exists.
                                 if (spot.Vehicle != null && spot.Vehicle.Exists())
                                 {
                                     spot.Vehicle.LockStatus = VehicleLockStatus.Unlocked;
@@ -345,6 +344,7 @@ public class Dealership_Management_3 : Script
                                 // OpenMarket. Clearing Dealer also stops the initiate loop from
                                 // matching this spot.
                                 spot.IsSold = true;
+                                Function.Call(Hash.FREEZE_ENTITY_POSITION, spot.Dealer.Handle, false);
                                 spot.Dealer.Task.Wander(40000f);
                                 spot.Dealer.MarkAsNoLongerNeeded();
                                 spot.Dealer = null;
@@ -410,7 +410,7 @@ public class Dealership_Management_3 : Script
             {
                 // Runs in the same tick as the owner handler above, so one Interact press is
                 // checked by both; it only matches when a dealer is within 3 m.
-                if (spot.IsSold || spot.Dealer == null) continue;
+                if (spot.IsSold || spot.Dealer == null || spot.Vehicle == null || !spot.Vehicle.Exists()) continue;
                 if (spot.Dealer.Position.DistanceTo(playerPos) < 3.0f)
                 {
                     Dealership_Management.SuppressNativeActionFor("Interact");

@@ -175,9 +175,15 @@ public class SaveLoadTests
         Assert.True(back.Position.DistanceTo(new Vector3(-340, -170, 0)) < 0.1f);
         Assert.Equal(colours, (back.Mods.PrimaryColor, back.Mods.SecondaryColor));
 
+        Teleport(-376f, -148f, 38f);
+        Press(Keys.E); // selected, not paid for
         Host.SetClock(23, 0);
         Teleport(-367.6f, -159.3f, 38.2f);
         Assert.Contains("The Car Market is currently closed.", Feed);
+        Host.SetClock(7, 0);
+        Teleport(-364.5f, -151.5f, 38.2f);
+        Press(Keys.E); // the night took the selection with its car
+        Assert.Equal("No selected vehicle to pay for.", LastFeed);
     }
 
     [Fact]

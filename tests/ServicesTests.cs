@@ -98,6 +98,17 @@ public class ServicesTests
         Pick("Customer Notifications");
         Assert.Contains("Customer Notifications  [ ]", ScreenText);
 
+        CloseMenus();
+        Game.Player.Money = 5000;
+        Press(Keys.F6);
+        Pick("Create New Dealership");
+        Type("Two");
+        Press(Keys.Enter);
+        OpenServices("Two"); // each dealership has its own services
+        Assert.Contains("CCTV System  ~r~NOT OWNED", ScreenText);
+        Pick("CCTV System");
+        Assert.Contains("Buy CCTV System", ScreenText);
+
         Restart();
         OpenServices("Lot");
         Assert.Contains("CCTV System  ~g~OWNED", ScreenText);

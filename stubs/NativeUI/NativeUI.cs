@@ -24,6 +24,9 @@ namespace NativeUI
             menus.Add(menu);
         }
 
+        /// <summary>The pool's own list of menus.</summary>
+        public List<UIMenu> ToList() => menus;
+
         /// <summary>Adds an item to the parent and a new menu (in this pool) opened by that item.</summary>
         public UIMenu AddSubMenu(UIMenu parent, string text, string description)
         {
