@@ -36,7 +36,8 @@ public partial class Dealership_Management : Script
     private UIMenu cctvMenu;
     private UIMenu guardMenu;
     // The handlers of the shared CCTV and guard menus, replaced (not added to) on each open.
-    private MenuOpenEvent cctvMenuOpenHandler, guardMenuOpenHandler;
+    private MenuOpenEvent cctvMenuOpenHandler;
+    private MenuOpenEvent guardMenuOpenHandler;
     private CheckboxChangeEvent cctvCheckboxHandler;
     private ItemSelectEvent guardItemSelectHandler;
     // The service submenus that already have their Free/Paid/Remove handler.
