@@ -7,7 +7,7 @@ using GTA.Math;
 using Xunit;
 using static Harness;
 
-// Issue 3 (saving and loading) and issue 8 (car market, black market, bought vehicles).
+// Saving and loading, the car market, the black market and the bought vehicles.
 public class SaveLoadTests
 {
     const string Lot = "Lot|Slot 1|790|-2140|29|False|0||\n";

@@ -11,7 +11,7 @@ using GTA.UI;
 using NativeUI;
 
 // What one dealership has bought and owes: the security services (CCTV, clock, guard), the daily
-// bills, the thief counter, and the service ledger fields the bills view of DM.4 reads.
+// bills, the thief counter, and the service ledger fields that the bills view of RefreshManageMenu reads.
 public class ServiceProfile
 {
     public bool HasCCTV, CCTV_On = true, CCTV_Notify_Customer = true, CCTV_Notify_Thief = true, CCTV_Notify_Guard = true;
@@ -24,7 +24,7 @@ public class ServiceProfile
     public int UnpaidStreak_CCTV, UnpaidStreak_Guard, PaymentFailures, DaysActive;
     public int ThiefThreshold, CustomersSinceLastThief;
 
-    // Service ledger (Free/Paid services of DM.4 and the last payment's breakdown).
+    // Service ledger (Free/Paid services of SetupServicesMenu and the last payment's breakdown).
     public Dictionary<string, string> Services = new Dictionary<string, string>();
     public int Vehicles, VehicleCost, VehicleCostLiability, Cleaner, CleanerCount, CleanerCost, Guard, GarageLift, Landscaping,
         MonitorLot, CustomerLot, BetterCoffee, PendingExtraFees, PermanentCleanerRecords, VisitorCustomers, CurrentCustomerLiability;
@@ -315,7 +315,7 @@ public partial class Dealership_Management : Script
         }
     }
 
-    // ---------------- Service ledger (bills view of DM.4) ---------------- //
+    // ---------------- Service ledger (bills view of RefreshManageMenu) ---------------- //
 
     // The service's name without any state suffix, e.g. "Garage (old)" or "Garage | Remove" gives "Garage".
     private string GetServiceRootName(string key)
