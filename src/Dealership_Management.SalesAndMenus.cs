@@ -51,7 +51,7 @@ public partial class Dealership_Management : Script
         // The in-game clock hour, not wall-clock time, groups sales into hours. A sale in a
         // different hour restarts the count at 1. The same hour on a later in-game day also counts
         // as the same hour.
-        int currentHour = Function.Call<int>((GTA.Native.Hash)0x25223CA6B4D20B7F); // GET_CLOCK_HOURS
+        int currentHour = Function.Call<int>(Hash.GET_CLOCK_HOURS);
         if (currentHour == Stat_LastSaleHour)
         {
             Stat_SalesInCurrentHour++;
@@ -70,7 +70,7 @@ public partial class Dealership_Management : Script
         foreach (GTA.Vehicle v in GTA.World.GetAllVehicles())
         {
             if (v == null || !v.Exists()) continue;
-            string plate = GTA.Native.Function.Call<string>((GTA.Native.Hash)0x7CE1CCB9B293020E, v);
+            string plate = GTA.Native.Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, v);
             if (!string.IsNullOrEmpty(plate) && plate.Equals(negotiationSlot.Plate, StringComparison.OrdinalIgnoreCase))
             {
                 soldVehicle = v;
@@ -81,7 +81,7 @@ public partial class Dealership_Management : Script
         // still credited.
         if (soldVehicle != null)
         {
-            int cls = Function.Call<int>((GTA.Native.Hash)0x29439776AAA00A62, soldVehicle);
+            int cls = Function.Call<int>(Hash.GET_VEHICLE_CLASS, soldVehicle);
             if (cls == 9) Stat_OffRoadSold++;
             if (cls == 2) Stat_SUVsSold++;
         }
@@ -195,7 +195,7 @@ public partial class Dealership_Management : Script
         foreach (GTA.Vehicle v in GTA.World.GetAllVehicles())
         {
             if (v == null || !v.Exists()) continue;
-            string plate = GTA.Native.Function.Call<string>((GTA.Native.Hash)0x7CE1CCB9B293020E, v); // GET_VEHICLE_NUMBER_PLATE_TEXT
+            string plate = GTA.Native.Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, v);
             if (!string.IsNullOrEmpty(plate) && plate.Equals(slot.Plate, StringComparison.OrdinalIgnoreCase))
             {
                 // also ensure it's near the slot
@@ -212,8 +212,8 @@ public partial class Dealership_Management : Script
             // The listing froze the car and made it a mission entity. Both are undone here before
             // Delete, mirroring the listing steps. Each call is guarded separately so that one
             // failure does not block the delete.
-            try { GTA.Native.Function.Call((GTA.Native.Hash)0x428CA6DBD1094446, found.Handle, false); } catch { } // FREEZE_ENTITY_POSITION
-            try { GTA.Native.Function.Call((GTA.Native.Hash)0xAD738C3085FE7E11, found.Handle, false, false); } catch { } // SET_ENTITY_AS_MISSION_ENTITY
+            try { GTA.Native.Function.Call(Hash.FREEZE_ENTITY_POSITION, found.Handle, false); } catch { }
+            try { GTA.Native.Function.Call(Hash.SET_ENTITY_AS_MISSION_ENTITY, found.Handle, false, false); } catch { }
             try { found.IsPersistent = false; } catch { }
             try { found.Delete(); } catch { }
         }
@@ -469,7 +469,7 @@ public partial class Dealership_Management : Script
 
         // Current plate of the vehicle
         string defaultPlate = "";
-        try { defaultPlate = GTA.Native.Function.Call<string>((GTA.Native.Hash)0x7CE1CCB9B293020E, veh) ?? ""; } catch { defaultPlate = ""; }
+        try { defaultPlate = GTA.Native.Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, veh) ?? ""; } catch { defaultPlate = ""; }
 
         // Suggest a price based on the current vehicle
         int suggested = GetSuggestedPriceForVehicle(veh);
@@ -515,7 +515,7 @@ public partial class Dealership_Management : Script
                 // The small lift keeps the car from spawning into the ground before it is settled
                 // onto its wheels.
                 veh.Position = slot.Position + new GTA.Math.Vector3(0, 0, 0.2f);
-                GTA.Native.Function.Call((GTA.Native.Hash)0x49733E92263139D1, veh.Handle); // SET_VEHICLE_ON_GROUND_PROPERLY
+                GTA.Native.Function.Call(Hash.SET_VEHICLE_ON_GROUND_PROPERLY, veh.Handle);
             }
             catch { }
 
@@ -523,10 +523,10 @@ public partial class Dealership_Management : Script
             try { veh.IsPersistent = true; } catch { }
             // The car is made persistent and a mission entity so the game does not clean it up
             // while it waits for a buyer. RemoveVehicleFromSlot reverses these steps on sale.
-            try { GTA.Native.Function.Call((GTA.Native.Hash)0xAD738C3085FE7E11, veh.Handle, true, true); } catch { } // SET_ENTITY_AS_MISSION_ENTITY
-            try { GTA.Native.Function.Call((GTA.Native.Hash)0x428CA6DBD1094446, veh.Handle, true); } catch { } // FREEZE_ENTITY_POSITION
+            try { GTA.Native.Function.Call(Hash.SET_ENTITY_AS_MISSION_ENTITY, veh.Handle, true, true); } catch { }
+            try { GTA.Native.Function.Call(Hash.FREEZE_ENTITY_POSITION, veh.Handle, true); } catch { }
             try { veh.LockStatus = VehicleLockStatus.Unlocked; } catch { }
-            try { GTA.Native.Function.Call((GTA.Native.Hash)0x95A88F0B409CDA47, veh, slot.Plate ?? ""); } catch { }
+            try { GTA.Native.Function.Call(Hash.SET_VEHICLE_NUMBER_PLATE_TEXT, veh, slot.Plate ?? ""); } catch { }
         }
         catch { }
 
@@ -632,7 +632,7 @@ public partial class Dealership_Management : Script
                 {
                     new GTA.UI.TextElement("You have no more Dealership, If you Delete your Skills and Missions will be Reset", new System.Drawing.PointF(640, 100), 0.5f, System.Drawing.Color.Red, GTA.UI.Font.ChaletLondon, GTA.UI.Alignment.Center).Draw();
                     GTA.UI.Screen.ShowSubtitle("Press " + GetPrompt("Yes") + " to Delete and Press " + GetPrompt("No") + " to Cancel", 1);
-                    GTA.Native.Function.Call((GTA.Native.Hash)0x5F4B6931816E599B, 0);
+                    GTA.Native.Function.Call(Hash.DISABLE_ALL_CONTROL_ACTIONS, 0);
                     if (IsInputJustPressed("Yes")) confirmed = true;
                     else if (IsInputJustPressed("No")) cancelled = true;
                     Script.Yield();
@@ -758,7 +758,7 @@ public partial class Dealership_Management : Script
                 {
                     new GTA.UI.TextElement("You have no more Dealership, If you Delete your Skills and Missions will be Reset", new System.Drawing.PointF(640, 100), 0.5f, System.Drawing.Color.Red, GTA.UI.Font.ChaletLondon, GTA.UI.Alignment.Center).Draw();
                     GTA.UI.Screen.ShowSubtitle("Press " + GetPrompt("Yes") + " to Delete and Press " + GetPrompt("No") + " to Cancel", 1);
-                    GTA.Native.Function.Call((GTA.Native.Hash)0x5F4B6931816E599B, 0);
+                    GTA.Native.Function.Call(Hash.DISABLE_ALL_CONTROL_ACTIONS, 0);
                     if (IsInputJustPressed("Yes")) confirmed = true;
                     else if (IsInputJustPressed("No")) cancelled = true;
                     Script.Yield();
