@@ -47,7 +47,7 @@ public partial class Dealership_Management : Script
 
                                  int baseByClass = GetBaseByVehicleClass(v);
                                  string plate = "";
-                                 try { plate = Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, (InputArgument)v) ?? ""; } catch { plate = ""; }
+                                 try { plate = Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, v) ?? ""; } catch { plate = ""; }
                                  string modelName = "";
                                  try { modelName = v.Model.ToString() ?? ""; } catch { modelName = ""; }
 
@@ -78,7 +78,7 @@ public partial class Dealership_Management : Script
                                                  foreach (var vv in vehs)
                                                  {
                                                          if (vv == null || !vv.Exists()) continue;
-                                                         string p = Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, (InputArgument)vv);
+                                                         string p = Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, vv);
                                                          // Plates are compared case-insensitively. The first
                                                          // live vehicle with that plate decides the price.
                                                          if (!string.IsNullOrEmpty(p) && p.Equals(slot.Plate, StringComparison.OrdinalIgnoreCase))
@@ -128,7 +128,7 @@ public partial class Dealership_Management : Script
                                          // These class numbers follow the game's vehicle class
                                          // ids, as labelled below. Unknown ids and any failure
                                          // give 25000.
-                                         int cls = Function.Call<int>(Hash.GET_VEHICLE_CLASS, (InputArgument)v);
+                                         int cls = Function.Call<int>(Hash.GET_VEHICLE_CLASS, v);
                                          switch (cls)
                                          {
                                                  case 7: return 250000; // super
@@ -536,7 +536,7 @@ public partial class Dealership_Management : Script
                                 catch { }
                                 try { var targetPos = slot.Position + new Vector3((float)(rng.NextDouble() * 1.0 - 0.5), (float)(rng.NextDouble() * 1.0 - 0.5), 0f); ped.Task.FollowPointRoute(1.0f, new Vector3[] { targetPos }); } catch { }
                                 // Keeps the walk task running after the script's task call ends.
-                                try { Function.Call(Hash.SET_PED_KEEP_TASK, (InputArgument)ped.Handle, (InputArgument)500); } catch { }
+                                try { Function.Call(Hash.SET_PED_KEEP_TASK, ped.Handle, 500); } catch { }
                          }
                          catch { }
                          finally

@@ -385,7 +385,7 @@ public class Dealership_Management_2 : Script
                             // reads the plate back into its seed, so moving this step changes
                             // every price. Next(1000, 9999) yields 1000 to 9998.
                             string plate = $"MRKT{rng.Next(1000, 9999)}";
-                            Function.Call(Hash.SET_VEHICLE_NUMBER_PLATE_TEXT, (GTA.Entity)veh, plate);
+                            Function.Call(Hash.SET_VEHICLE_NUMBER_PLATE_TEXT, veh, plate);
                         }
                         catch { }
 
@@ -394,7 +394,7 @@ public class Dealership_Management_2 : Script
                         int vclass = 0;
                         // If the class lookup throws, -1 sends the vehicle to the general $100
                         // floor instead of the motorcycle floor.
-                        try { vclass = Function.Call<int>(Hash.GET_VEHICLE_CLASS, (GTA.Entity)veh); } catch { vclass = -1; }
+                        try { vclass = Function.Call<int>(Hash.GET_VEHICLE_CLASS, veh); } catch { vclass = -1; }
                         int finalPrice;
                         if (vclass == 8) // motorcycle
                         {
@@ -889,7 +889,7 @@ public class Dealership_Management_2 : Script
 
         // Build a variation seed from the vehicle model and plate text
         string plateText = "";
-        try { plateText = Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, (GTA.Entity)v) ?? ""; } catch { plateText = ""; }
+        try { plateText = Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, v) ?? ""; } catch { plateText = ""; }
         string modelName = "";
         try { modelName = v.Model.ToString() ?? ""; } catch { modelName = ""; }
 
@@ -910,7 +910,7 @@ public class Dealership_Management_2 : Script
         if (v == null) return 25000;
         try
         {
-            int vehicleClass = Function.Call<int>(Hash.GET_VEHICLE_CLASS, (GTA.Entity)v);
+            int vehicleClass = Function.Call<int>(Hash.GET_VEHICLE_CLASS, v);
             // The class numbers are the game's vehicle class ids, and the case labels name each
             // class. Any unlisted class, or a failed lookup, prices from 25,000.
             switch (vehicleClass)

@@ -313,7 +313,7 @@ public class Dealership_Management_3 : Script
                     }
                     else
                     {
-                        string msg = $"Price: ${(int)spot.CurrentOffer:N0}. [{Dealership_Management.GetPrompt("Yes")}] Buy [{Dealership_Management.GetPrompt("No")}] Reject";
+                        string msg = $"Price: ${spot.CurrentOffer:N0}. [{Dealership_Management.GetPrompt("Yes")}] Buy [{Dealership_Management.GetPrompt("No")}] Reject";
                         // The bargain option needs skill level above 0 and is hidden once this
                         // spot's attempts are used up.
                         if (Dealership_Management.skillLevel_Bargain > 0 && !spot.BargainLocked)
@@ -330,7 +330,7 @@ public class Dealership_Management_3 : Script
                                 Dealership_Management.Stat_BlackMarketVehiclesBought++;
                                 Dealership_Management.TriggerSaveStats();
                                 
-                                Notification.PostTicker($"Vehicle purchased for ${(int)spot.CurrentOffer:N0}.", true, false);
+                                Notification.PostTicker($"Vehicle purchased for ${spot.CurrentOffer:N0}.", true, false);
                                 // A negotiation only starts at a spot whose vehicle exists.
                                 if (spot.Vehicle != null && spot.Vehicle.Exists())
                                 {
