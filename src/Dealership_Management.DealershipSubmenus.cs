@@ -215,8 +215,8 @@ public partial class Dealership_Management : Script
                     int now = Game.GameTime;
                     // Customers who are already heading back are skipped, so their despawn time is
                     // not pushed later.
-                    var directorCustomers = customers.Where(c => c.DealershipName == dName && !c.HeadingBack).ToList();
-                    foreach (var c in directorCustomers) {
+                    var dealershipCustomers = customers.Where(c => c.DealershipName == dName && !c.HeadingBack).ToList();
+                    foreach (var c in dealershipCustomers) {
                         c.HeadingBack = true;
                         // Despawn after the forced delay
                         c.DespawnAtMs = now + forcedDespawnDelayMs; 
@@ -243,11 +243,11 @@ public partial class Dealership_Management : Script
 
 
     // -- SERVICES MENU SETUP --
-    private void SetupServicesSubmenu(UIMenu manageMenu, string dName)
+    private void SetupServicesSubmenu(UIMenu menu, string dName)
     {
-        manageMenu.OnMenuOpen += (menuSender) => {
-            RemoveSubMenusFromPool(manageMenu);
-            manageMenu.Clear();
+        menu.OnMenuOpen += (menuSender) => {
+            RemoveSubMenusFromPool(menu);
+            menu.Clear();
             // A profile is created on first open, so later lookups in this menu and in the bills
             // menu find one.
             if (!dealershipServices.ContainsKey(dName)) dealershipServices[dName] = new ServiceProfile();
@@ -259,7 +259,7 @@ public partial class Dealership_Management : Script
             // 0. MAIN ITEMS
             var itemCCTV = new UIMenuItem("CCTV System", "Manage CCTV surveillance.");
             itemCCTV.SetRightLabel(prof.HasCCTV ? "~g~OWNED" : "~r~NOT OWNED");
-            manageMenu.AddItem(itemCCTV);
+            menu.AddItem(itemCCTV);
             
             // Bind CCTV Submenu
             cctvMenu.OnMenuOpen -= cctvMenuOpenHandler;
@@ -277,7 +277,7 @@ public partial class Dealership_Management : Script
                             Notification.PostTicker("CCTV System Purchased.", true, false);
                             // Refresh UI
                             cctvMenu.Visible = false; cctvMenu.Visible = true;
-                            manageMenu.Visible = false; manageMenu.Visible = true;
+                            menu.Visible = false; menu.Visible = true;
                         } else {
                             Notification.PostTicker("Insufficient funds.", true, false);
                         }
@@ -309,18 +309,18 @@ public partial class Dealership_Management : Script
                 }
             };
             cctvMenu.OnMenuOpen += cctvMenuOpenHandler;
-            manageMenu.BindMenuToItem(cctvMenu, itemCCTV);
+            menu.BindMenuToItem(cctvMenu, itemCCTV);
 
             // 2. CLOCK SERVICE
             var itemClock = new UIMenuItem("Clock Service", "Display in-game time on screen.");
             itemClock.SetRightLabel(prof.HasClock ? "~g~OWNED" : "~r~NOT OWNED");
-            manageMenu.AddItem(itemClock);
+            menu.AddItem(itemClock);
             
             // A new clock submenu is created and added to the pool on each open of the services
             // menu; the one before was taken out of the pool above.
             var clockSubMenu = new UIMenu("Clock Service", "Manage Clock");
             _menuPool.Add(clockSubMenu);
-            manageMenu.BindMenuToItem(clockSubMenu, itemClock);
+            menu.BindMenuToItem(clockSubMenu, itemClock);
             
             clockSubMenu.OnMenuOpen += (sender) => {
                  RemoveSubMenusFromPool(clockSubMenu);
@@ -337,7 +337,7 @@ public partial class Dealership_Management : Script
                              Notification.PostTicker("Clock Service Purchased.", true, false);
                              // Refresh UI
                              clockSubMenu.Visible = false; clockSubMenu.Visible = true;
-                             manageMenu.Visible = false; manageMenu.Visible = true;
+                             menu.Visible = false; menu.Visible = true;
                          } else {
                              Notification.PostTicker("Insufficient funds.", true, false);
                          }
@@ -406,7 +406,7 @@ public partial class Dealership_Management : Script
             // 3. SECURITY GUARD
             var itemGuard = new UIMenuItem("Security Guard", "Manage Security Guard.");
             itemGuard.SetRightLabel(prof.HasGuard ? "~g~OWNED" : "~r~NOT OWNED");
-            manageMenu.AddItem(itemGuard);
+            menu.AddItem(itemGuard);
             
             guardMenu.OnMenuOpen -= guardMenuOpenHandler;
             guardMenuOpenHandler = (sender) => {
@@ -523,7 +523,7 @@ public partial class Dealership_Management : Script
                  }
             };
             guardMenu.OnMenuOpen += guardMenuOpenHandler;
-            manageMenu.BindMenuToItem(guardMenu, itemGuard);
+            menu.BindMenuToItem(guardMenu, itemGuard);
         };
     }
 }

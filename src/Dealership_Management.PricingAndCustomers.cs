@@ -74,8 +74,7 @@ public partial class Dealership_Management : Script
                                  {
                                          try
                                          {
-                                                 var vehs = World.GetAllVehicles();
-                                                 foreach (var vv in vehs)
+                                                 foreach (var vv in World.GetAllVehicles())
                                                  {
                                                          if (vv == null || !vv.Exists()) continue;
                                                          string p = Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, vv);
@@ -384,9 +383,9 @@ public partial class Dealership_Management : Script
 		    ParkingSlot assigned = null;
             if (parkingSlots.ContainsKey(c.DealershipName)) assigned = parkingSlots[c.DealershipName].FirstOrDefault(s => s.Name == c.AssignedSlotName);
 
-            var dealerClose = dealershipOpenStatus.ContainsKey(c.DealershipName) && dealershipOpenStatus[c.DealershipName];
+            var dealerOpen = dealershipOpenStatus.ContainsKey(c.DealershipName) && dealershipOpenStatus[c.DealershipName];
             // A sold or missing slot, or a closed dealership, sends the customer away.
-            if (assigned == null || !assigned.IsOnSale || !dealerClose)
+            if (assigned == null || !assigned.IsOnSale || !dealerOpen)
             {
                 c.HeadingBack = true;
                 // An existing deadline is kept, so repeated passes do not push the despawn later.

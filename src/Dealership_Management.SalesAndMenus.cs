@@ -283,11 +283,11 @@ public partial class Dealership_Management : Script
             // the player can bargain again from the new offer.
             negotiationOfferedPrice = desiredPrice;
             GTA.UI.Notification.PostTicker(string.Format("{0}: Hmm... okay, I can do ${1:N0}.", negotiationCustomer.DisplayName, desiredPrice), true, false);
-            string bargainHint2 = "New offer accepted. [" + GetPrompt("Yes") + "] Sell | [" + GetPrompt("No") + "] Reject";
-            if (skillLevel_Bargain > 0) bargainHint2 += " | [" + GetPrompt("Bargain") + "] Bargain";
-            bargainHint2 += ".";
+            string bargainHint = "New offer accepted. [" + GetPrompt("Yes") + "] Sell | [" + GetPrompt("No") + "] Reject";
+            if (skillLevel_Bargain > 0) bargainHint += " | [" + GetPrompt("Bargain") + "] Bargain";
+            bargainHint += ".";
 
-            GTA.UI.Notification.PostTicker(bargainHint2, true, false);
+            GTA.UI.Notification.PostTicker(bargainHint, true, false);
         }
         else
         {
@@ -950,8 +950,7 @@ public partial class Dealership_Management : Script
                      string typeStr = profile.Services.ContainsKey(key) ? profile.Services[key] : "None";
 
                      // If a last-paid breakdown exists, prefer it for paid cost/type (shows paid amount, not 0)
-                     bool showActual = hasLastPaid;
-                     if (showActual)
+                     if (hasLastPaid)
                      {
                          string lastType = lastPaid.Services.ContainsKey(key) ? lastPaid.Services[key] : "None";
                          if (string.Equals(lastType, "None", StringComparison.OrdinalIgnoreCase)) continue; // keep omitted if truly None
@@ -1297,10 +1296,8 @@ public partial class Dealership_Management : Script
                                 int leaveExtraFee = 0;
                                 if (word == "Remove")
                                 {
-                                    string rootServiceName2 = parentItem.Text.Split(new[] {" : "}, StringSplitOptions.None)[0];
-
                                     // Garage
-                                    if (rootServiceName2 == "Garage" && profile.Services.ContainsKey("Garage"))
+                                    if (rootServiceName == "Garage" && profile.Services.ContainsKey("Garage"))
                                     {
                                         // Only removing a Free service adds the $10 leaving fee.
                                         // Removing a Paid service adds none.
@@ -1310,7 +1307,7 @@ public partial class Dealership_Management : Script
                                         }
                                     }
                                     // Security
-                                    else if (rootServiceName2 == "Security" && profile.Services.ContainsKey("Security"))
+                                    else if (rootServiceName == "Security" && profile.Services.ContainsKey("Security"))
                                     {
                                         if (profile.Services["Security"].StartsWith("Free", StringComparison.OrdinalIgnoreCase))
                                         {
@@ -1318,7 +1315,7 @@ public partial class Dealership_Management : Script
                                         }
                                     }
                                     // Landscaping
-                                    else if (rootServiceName2 == "Landscaping" && profile.Services.ContainsKey("Landscaping"))
+                                    else if (rootServiceName == "Landscaping" && profile.Services.ContainsKey("Landscaping"))
                                     {
                                         if (profile.Services["Landscaping"].StartsWith("Free", StringComparison.OrdinalIgnoreCase))
                                         {
@@ -1326,7 +1323,7 @@ public partial class Dealership_Management : Script
                                         }
                                     }
                                     // Assistance
-                                    else if (rootServiceName2 == "L Assistance" && profile.Services.ContainsKey("L Assistance"))
+                                    else if (rootServiceName == "L Assistance" && profile.Services.ContainsKey("L Assistance"))
                                     {
                                         if (profile.Services["L Assistance"].StartsWith("Free", StringComparison.OrdinalIgnoreCase))
                                         {
@@ -1334,7 +1331,7 @@ public partial class Dealership_Management : Script
                                         }
                                     }
                                     // Extras
-                                    else if (rootServiceName2 == "Extras" && profile.Services.ContainsKey("Extras"))
+                                    else if (rootServiceName == "Extras" && profile.Services.ContainsKey("Extras"))
                                     {
                                         if (profile.Services["Extras"].StartsWith("Free", StringComparison.OrdinalIgnoreCase))
                                         {
@@ -1346,19 +1343,19 @@ public partial class Dealership_Management : Script
                                     // Services with 0 vehicles have no settlement cycle, so remove them completely
                                     if (profile.Vehicles == 0)
                                     {
-                                        profile.Services.Remove(rootServiceName2); // Completely remove, not just set to None
+                                        profile.Services.Remove(rootServiceName); // Completely remove, not just set to None
                                     }
                                     else
                                     {
-                                        profile.Services[rootServiceName2] = "None | Pending Clearance";
+                                        profile.Services[rootServiceName] = "None | Pending Clearance";
                                     }
 
                                     // Clear cost from pending summary so it doesn't recalculate
-                                    if (rootServiceName2 == "Garage") { profile.GarageLift = 0; }
-                                    else if (rootServiceName2 == "Security") { profile.Guard = 0; profile.GuardLot = false; }
-                                    else if (rootServiceName2 == "Landscaping") { profile.Landscaping = 0; profile.LandscapingLot = false; }
-                                    else if (rootServiceName2 == "L Assistance") { profile.Cleaner = 0; profile.CleanerCount = 0; profile.CleanerCost = 0; }
-                                    else if (rootServiceName2 == "Extras") { profile.MonitorLot = 0; profile.CustomerLot = 0; profile.BetterCoffee = 0; profile.ExtrasLot = false; profile.ExtrasLotProvider = "None"; }
+                                    if (rootServiceName == "Garage") { profile.GarageLift = 0; }
+                                    else if (rootServiceName == "Security") { profile.Guard = 0; profile.GuardLot = false; }
+                                    else if (rootServiceName == "Landscaping") { profile.Landscaping = 0; profile.LandscapingLot = false; }
+                                    else if (rootServiceName == "L Assistance") { profile.Cleaner = 0; profile.CleanerCount = 0; profile.CleanerCost = 0; }
+                                    else if (rootServiceName == "Extras") { profile.MonitorLot = 0; profile.CustomerLot = 0; profile.BetterCoffee = 0; profile.ExtrasLot = false; profile.ExtrasLotProvider = "None"; }
                                 }
                                 
 

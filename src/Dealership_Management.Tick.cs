@@ -755,8 +755,7 @@ public partial class Dealership_Management : Script
         {
             try
             {
-                var allVeh = GTA.World.GetAllVehicles();
-                foreach (var v in allVeh)
+                foreach (var v in GTA.World.GetAllVehicles())
                 {
                     if (v == null || !v.Exists()) continue;
                     string plt = Function.Call<string>(Hash.GET_VEHICLE_NUMBER_PLATE_TEXT, v);

@@ -521,8 +521,7 @@ public partial class Dealership_Management : Script
         {
             try
             {
-                var b = dealershipBlips[name];
-                b.Position = pos;
+                dealershipBlips[name].Position = pos;
             }
             catch
             {

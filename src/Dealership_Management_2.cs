@@ -98,8 +98,7 @@ public class Dealership_Management_2 : Script
     {
         try
         {
-            var blips = World.GetAllBlips();
-            foreach (var b in blips)
+            foreach (var b in World.GetAllBlips())
             {
                 try
                 {
@@ -153,8 +152,7 @@ public class Dealership_Management_2 : Script
     {
         try
         {
-            var peds = World.GetAllPeds();
-            foreach (var p in peds)
+            foreach (var p in World.GetAllPeds())
             {
                 try
                 {
@@ -812,11 +810,11 @@ public class Dealership_Management_2 : Script
                                     if (selectedMarketSpot.SpawnedVehicle != null) {
                                         // Class statistics are read before the spot reference is
                                         // cleared below, since they need the vehicle handle.
-                                        int klass = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_VEHICLE_CLASS, selectedMarketSpot.SpawnedVehicle);
-                                        if (klass == 8) Dealership_Management.Stat_MarketBikesBought++;
-                                        if (klass == 6) Dealership_Management.Stat_MarketSportsBought++;
-                                        if (klass == 7) Dealership_Management.Stat_SuperCarsBought++;
-                                        if (klass == 2) Dealership_Management.Stat_SUVsBought++;
+                                        int vehicleClass = GTA.Native.Function.Call<int>(GTA.Native.Hash.GET_VEHICLE_CLASS, selectedMarketSpot.SpawnedVehicle);
+                                        if (vehicleClass == 8) Dealership_Management.Stat_MarketBikesBought++;
+                                        if (vehicleClass == 6) Dealership_Management.Stat_MarketSportsBought++;
+                                        if (vehicleClass == 7) Dealership_Management.Stat_SuperCarsBought++;
+                                        if (vehicleClass == 2) Dealership_Management.Stat_SUVsBought++;
                                         // This counter is independent of class: any purchase under
                                         // $100,000 counts, bikes and SUVs included.
                                         if (selectedMarketSpot.Price < 100000) Dealership_Management.Stat_BudgetCarsBought++;
